@@ -1,0 +1,11 @@
+namespace Examination;
+
+/// <summary>
+/// None is the default value for an unset faction.
+/// </summary>
+public enum Faction
+{
+    None,
+    Rasonia,
+    Menlo,
+}
