@@ -4,10 +4,7 @@ using System.IO;
 using HarmonyLib;
 using MelonLoader;
 using UnityEngine;
-using UnityEngine.UI;
 using BoneLib;
-using BoneLib.Notifications;
-using Il2CppInterop.Runtime;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Data;
 using Il2CppSLZ.Marrow.Interaction;
@@ -663,7 +660,7 @@ public static class ClassApplier
         {
             // When the networked spawn succeeds, no local spawn follows, so the item is not
             // doubled.
-            if (FusionBridge.SpawnNetworked(barcode, pos, rot)) { Main.Instance?.LoggerInstance.Msg($"Examination: {crate.Title} spawned (networked)."); return; }
+            if (FusionSync.SpawnNetworked(barcode, pos, rot)) { Main.Instance?.LoggerInstance.Msg($"Examination: {crate.Title} spawned (networked)."); return; }
             // AssetSpawner path: register the spawnable and spawn it via the game's own API, looked up by reflection.
             var spawnable = new Spawnable { crateRef = new SpawnableCrateReference(barcode), policyData = null };
             AssetSpawner.Register(spawnable);

@@ -9,8 +9,6 @@ using MelonLoader;
 
 namespace Examination
 {
-    public enum Faction { None, Rasonia, Menlo }
-
     public static class Teams
     {
         private static List<GameObject> _npcCache;
@@ -150,7 +148,7 @@ namespace Examination
             if (go == null) return Faction.None;
             Faction assigned = OfNpc(go.name);
             if (assigned != Faction.None) return assigned;
-            int network = FusionBridge.FactionOf(go);
+            int network = FusionSync.FactionOf(go);
             // Fusion values 1 and 2 are cast straight to the enum, relying on Rasonia being 1 and
             // Menlo 2 in declaration order; anything else maps to None.
             return (network >= 1 && network <= 2) ? (Faction)network : Faction.None;
@@ -168,7 +166,7 @@ namespace Examination
             if (go == null) return null;
             string assigned = NpcClassOf(go.name);
             if (!string.IsNullOrEmpty(assigned)) return assigned;
-            return FusionBridge.ClassOf(go);
+            return FusionSync.ClassOf(go);
         }
 
         public static void AssignNearestClass(string classId)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using UnityEngine;
 using BonePage = BoneLib.BoneMenu.Page;
@@ -103,7 +102,7 @@ public static class Toc
         if ((!_myIdChecked || string.IsNullOrEmpty(_myId)) && Time.unscaledTime >= _nextMyIdRetry)
         {
             _nextMyIdRetry = Time.unscaledTime + 5f;
-            _myId = FusionBridge.MyPlatformId() ?? "";
+            _myId = FusionSync.LocalPlatformId() ?? "";
             _myIdChecked = !string.IsNullOrEmpty(_myId);
         }
         return _myId;
@@ -598,7 +597,7 @@ public static class Toc
         var stopOst = _page.CreateFunction("STOP OST", new Color(0.9f, 0.9f, 0.9f, 1f), () =>
         {
             BootAudio.StopOst();
-            FusionBridge.SendOst("");
+            FusionSync.BroadcastOst("");
         });
         stopOst.SetTooltip("Stops the music for the whole lobby.");
         _ostPage = _page.CreatePage("OST", new Color(0.55f, 0.57f, 0.55f, 1f), 8, true);
@@ -607,7 +606,7 @@ public static class Toc
 
     private static void ShowMyId()
     {
-        var id = FusionBridge.MyPlatformId();
+        var id = FusionSync.LocalPlatformId();
         if (string.IsNullOrEmpty(id))
         {
             BootAudio.Play("error");
@@ -631,7 +630,7 @@ public static class Toc
         text = Sanitize(text);
         if (text.Length == 0) return;
         AddLine(text);
-        FusionBridge.SendToc(text, null);
+        FusionSync.BroadcastToc(text, null);
     }
 
     public static void LoadPresets()
@@ -728,7 +727,7 @@ public static class Toc
         }
         var voiceName = (urgent ? "URGENT" : "") + "voiceline" + (index + 1);
         AddLine(text, voiceName);
-        FusionBridge.SendToc(text, voiceName);
+        FusionSync.BroadcastToc(text, voiceName);
     }
 
     public static void LoadUrgentPresets()
@@ -823,7 +822,7 @@ public static class Toc
         }
         var voiceName = "URGENTvoiceline" + (index + 1);
         AddLine(text, voiceName);
-        FusionBridge.SendToc(text, voiceName);
+        FusionSync.BroadcastToc(text, voiceName);
     }
 
     public static void BuildOstMenu()
@@ -858,7 +857,7 @@ public static class Toc
             return;
         }
         BootAudio.PlayOst(name);
-        FusionBridge.SendOst(name);
+        FusionSync.BroadcastOst(name);
     }
 
     private static string Sanitize(string text)
@@ -994,7 +993,7 @@ public static class Toc
     {
         try
         {
-            var raw = FusionBridge.PollToc();
+            var raw = FusionSync.PollToc();
             if (string.IsNullOrEmpty(raw)) return;
             foreach (var entry in raw.Split('\u0001'))
             {
@@ -1010,7 +1009,7 @@ public static class Toc
     {
         try
         {
-            var raw = FusionBridge.PollOst();
+            var raw = FusionSync.PollOst();
             if (string.IsNullOrEmpty(raw)) return;
             foreach (var entry in raw.Split('\u0001'))
             {

@@ -2,6 +2,9 @@ using LabFusion.Network;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(Examination.FusionMain), "ExaminationFusion", "1.0.0", "SYTEVIK")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace Examination
 {
     /// <summary>
