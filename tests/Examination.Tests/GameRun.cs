@@ -38,6 +38,14 @@ public sealed class GameRun
         return i < 0 ? "" : Output.Substring(i + marker.Length);
     }
 
+    // A silent 8-bit mono WAV of that length in UserData/Examination/sounds.
+    public static void Sound(string dir, string name, float seconds)
+    {
+        var path = Path.Combine(dir, "UserData/Examination/sounds", name + ".wav");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllBytes(path, SoundTests.Wav(1, 8000, 8, new byte[(int)(seconds * 8000)]));
+    }
+
     public static void Write(string dir, string relative, string text)
     {
         var path = Path.Combine(dir, relative);
