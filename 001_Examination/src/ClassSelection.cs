@@ -163,6 +163,7 @@ namespace Examination
             radio.SetTooltip("RADIO ACTIVE / RADIO INACTIVE — boots the radio net with radio_on.wav and shuts it down with radio_off.wav.");
 
             Toc.BuildMenu(root);
+            Medical.MedicalMenu.Build(root);
             // _rootPage is only set here, so SetNvgOption does nothing until Build has run.
             _rootPage = root;
 
