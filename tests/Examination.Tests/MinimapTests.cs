@@ -39,10 +39,12 @@ public class MinimapTests
         Assert.Single(Regex.Matches(o, "play power_on"));
         Assert.True(Regex.Matches(o.Substring(0, act), "play type").Count > 30);
         var scene = run.After("[Examination] Minimap active=");
-        Assert.Contains("tex=512x512", scene.Split('\n').First(l => l.TrimStart().StartsWith("Face ")));
+        string Line(string name) => scene.Split('\n').First(l => l.TrimStart().StartsWith(name + " active=True"));
+        Assert.Contains("tex=512x512", Line("Face"));
         Assert.False(Obj(scene, "BootText").Active);
         Assert.Equal("RGBA(0.850, 0.200, 0.160, 1.000)", Obj(scene, "Frame").Color);
-        Assert.True(Obj(scene, "Bpm").Active);
+        // The vitals strip shows the resting pulse, "74 BPM": six glyph quads.
+        Assert.Contains("verts=24", Line("Bpm"));
     }
 
     // needs issue 3's Toc.EnsurePanel wiring
