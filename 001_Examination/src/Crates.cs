@@ -22,12 +22,11 @@ namespace Examination
         private static readonly Dictionary<string, AvatarCrate> _avatarCache = new(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, SpawnableCrate> _spawnCache = new(StringComparer.OrdinalIgnoreCase);
 
-        // Marks the one-time setup as done.
+        // Subscribes OnCrateAdded once the warehouse is up; Tick retries until then.
         public static void Ensure()
         {
-            // This only flips a flag; OnCrateAdded is never subscribed here, so _avatars and
-            // _spawnables stay empty unless filled elsewhere.
-            if (_subscribed) return;
+            if (_subscribed || AssetWarehouse.Instance == null) return;
+            AssetWarehouse.Instance.OnCrateAdded += OnCrateAdded;
             _subscribed = true;
         }
 
@@ -47,11 +46,12 @@ namespace Examination
             catch { /* warehouse mid-shutdown or a malformed barcode */ }
         }
 
-        // Marks the one-off scan as done.
+        // Caches the crates the warehouse already holds, once it is up.
         private static void ScanOnce()
         {
-            if (_scanned) return;
+            if (_scanned || AssetWarehouse.Instance == null) return;
             _scanned = true;
+            foreach (var crate in AssetWarehouse.Instance.GetCrates()) OnCrateAdded(crate.Barcode);
         }
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace Examination
         }
 
         // Per-frame idle work. Once the warehouse is up and no level is loading,
-        // fires the one-shot pallet hot load.
+        // subscribes to it and fires the one-shot pallet hot load.
         public static void Tick()
         {
             // Once the hot load has been tried, this returns at once and costs nothing per frame.
@@ -188,6 +188,7 @@ namespace Examination
                 if (warehouse == null || HelperMethods.IsLoading())
                     return;
 
+                Ensure();
                 HotLoadPallets();
             }
             catch { /* warehouse not up yet */ }

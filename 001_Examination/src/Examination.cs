@@ -512,9 +512,10 @@ public static class ClassApplier
         _nextPhaseAt = Time.unscaledTime + 0.15f;
         _applyAt = Time.unscaledTime;
         _phases.Enqueue(new Phase { Kind = PhaseKind.Clear, Title = null });
-        // Apply only queues the clear and avatar phases; Item phases are handled by Tick but are
-        // not queued here.
         _phases.Enqueue(new Phase { Kind = PhaseKind.Avatar, Title = cls.Avatar });
+        // One item phase for each kit entry that is set, in kit order.
+        foreach (var item in new[] { cls.Primary, cls.Secondary, cls.Item1, cls.Item2 })
+            if (!string.IsNullOrEmpty(item)) _phases.Enqueue(new Phase { Kind = PhaseKind.Item, Title = item });
         Main.Instance?.LoggerInstance.Msg("Examination: applying " + cls.Id);
     }
 

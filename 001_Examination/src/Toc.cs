@@ -1042,6 +1042,7 @@ public static class Toc
         PollIncoming();
         PollOst();
         DriveTyping();
+        EnsurePanel();
         var typing = _state != MsgState.Idle;
 
         // Small HUD chip in front of the player, only while a message is on screen.
