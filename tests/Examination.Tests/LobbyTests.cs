@@ -20,7 +20,7 @@ public class LobbyTests
         foreach (var h in new[] { "Toc", "PlayerInfo", "Medical", "Ost" })
             Assert.Contains($"[Fusion] loaded handler Exam{h}Message", run.Output);
         Assert.Contains("[Fusion] -> other clients: ExamPlayerInfoMessage 1|2|medic||", run.Output);
-        Assert.Contains("[Fusion] -> other clients: ExamPlayerInfoMessage 0|0|rifleman||", run.Output);
+        Assert.Contains("[Fusion] -> other clients: ExamPlayerInfoMessage 0|0|rifleman|Alive|74 BPM", run.Output);
         Assert.Contains("[Fusion] spawn of Kit.Spawnable.Rifle sent to the lobby", run.Output);
         Assert.Contains("AK Rifle spawned (networked).", run.Output);
     }

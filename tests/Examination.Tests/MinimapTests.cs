@@ -47,14 +47,6 @@ public class MinimapTests
         Assert.Contains("verts=24", Line("Bpm"));
     }
 
-    // needs issue 3's Toc.EnsurePanel wiring
-    [Fact(Skip = "needs issue 3's Toc.EnsurePanel wiring")]
-    public void TheTocPanelHangsOnTheMapRoot()
-    {
-        var run = GameRun.Play(Hud + "wait 6\nscene [Examination] Minimap\n");
-        Assert.Contains("  TocPanel ", run.After("[Examination] Minimap active="));
-    }
-
     [Fact]
     public void MarkersTakeFactionColoursTurnWithTheHeadAndHideBeyondRange()
     {

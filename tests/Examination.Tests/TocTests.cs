@@ -70,12 +70,11 @@ public class TocTests
         Assert.Single(run.Output.Split('\n'), l => l.StartsWith("[Audio] play ost_theme"));
     }
 
-    // needs issue 4's Minimap.Root
-    [Fact(Skip = "needs issue 4's Minimap.Root")]
-    public void TheTransmissionShowsOnTheMinimapPanel()
+    [Fact]
+    public void TheTransmissionShowsOnThePanelOfTheMapRoot()
     {
-        var run = GameRun.Play(Host77 + "click Examination/ACTIVATE MAPPING HUD.\nset Examination/TOC/TRANSMIT \"Move out\"\nwait 2\nscene TocPanel\n", Operator);
-        Assert.Contains("TocPanel active=True", run.Output);
-        Assert.Contains("verts=40 ", run.After("TocPanel active=True").Split('\n').First(l => l.Contains("TocBody ")));
+        var run = GameRun.Play(Host77 + "click Examination/ACTIVATE MAPPING HUD.\nset Examination/TOC/TRANSMIT \"Move out\"\nwait 2\nscene [Examination] Minimap\n", Operator);
+        Assert.Contains("\n  TocPanel active=True", run.Output);
+        Assert.Contains("verts=40 ", run.After("  TocPanel active=True").Split('\n').First(l => l.Contains("TocBody ")));
     }
 }
