@@ -1,5 +1,3 @@
-using System.IO;
-using System.Linq;
 using System.Text;
 using Xunit;
 
@@ -12,20 +10,10 @@ public class MedicalGameTests
     private const string Medical = "click Examination/Medical/";
     private const string Lobby = "lobby host 1000 Me\npeer 1 2000 Bob 3 0\nrecv 1 ExamPlayerInfoMessage 1 2 MEDIC Injured \"90 BPM\"\nwait 2.1\n";
 
-    // A short 8-bit mono WAV in the sounds folder, so that playing it shows.
-    private static void Sound(string dir, string name)
-    {
-        var data = Enumerable.Repeat((byte)128, 800).ToArray();
-        using var w = new BinaryWriter(File.Create(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "UserData/Examination/sounds")).FullName, name + ".wav")));
-        w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + data.Length); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-        w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(8000); w.Write((short)1); w.Write((short)8);
-        w.Write(Encoding.ASCII.GetBytes("data")); w.Write(data.Length); w.Write(data);
-    }
-
     [Fact]
     public void ChestHitBleedsAndTheStateFollowsTheBloodLoss()
     {
-        var run = GameRun.Play("hit Chest 8 Piercing Bandit\n" + Medical + "STATUS\nwait 90\n" + Medical + "STATUS\n", d => Sound(d, "injury"));
+        var run = GameRun.Play("hit Chest 8 Piercing Bandit\n" + Medical + "STATUS\nwait 90\n" + Medical + "STATUS\n", d => GameRun.Sound(d, "injury", 0.1f));
         Assert.Contains("hit Chest (Piercing damage via Bandit, 52) -> Severe gunshot wound", run.Output);
         Assert.Contains("[Audio] play injury", run.Output);
         Assert.Contains("Chest: trauma 52 | wounds 1 | bleed 0.50/s", run.Output);
@@ -88,7 +76,7 @@ public class MedicalGameTests
             + Medical + "REGION/CHEST\n" + Medical + "TREAT PATIENT/Bandage\nwait 4.1\n"
             + Medical + "TREAT PATIENT/Splint\nmove -1.3 0\nwait 0.1\n" + Medical + "TREAT PATIENT/Splint\n" + Medical + "STATUS\n"
             + "hit Chest 5\nrecv 1 ExamMedicalMessage 2000 1000 Bandage Chest\nrecv 1 ExamMedicalMessage 2000 9999 Medkit \"\"\nwait 0.1\n" + Medical + "STATUS\n",
-            d => Sound(d, "select_patient"));
+            d => GameRun.Sound(d, "select_patient", 0.1f));
         Assert.Contains("no patient selected - SELECT PATIENT first", run.Output);
         Assert.Contains("Patient selected: Bob (3.0m) | Injured | 90 BPM", run.Output);
         Assert.Contains("[Audio] play select_patient", run.Output);

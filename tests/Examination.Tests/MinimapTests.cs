@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -8,16 +7,6 @@ namespace Examination.Tests;
 public class MinimapTests
 {
     const string Hud = "click Examination/ACTIVATE MAPPING HUD.\n";
-
-    // A short silent 8-bit mono PCM WAV at 8000 Hz in the sounds folder.
-    static void Wav(string dir, string name, float seconds)
-    {
-        int n = (int)(8000 * seconds);
-        Directory.CreateDirectory(Path.Combine(dir, "UserData/Examination/sounds"));
-        using var w = new BinaryWriter(File.Create(Path.Combine(dir, "UserData/Examination/sounds", name + ".wav")));
-        w.Write("RIFF"u8); w.Write(36 + n); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
-        w.Write(8000); w.Write(8000); w.Write((short)1); w.Write((short)8); w.Write("data"u8); w.Write(n); w.Write(new byte[n]);
-    }
 
     // The line of the named object in a scene print: active flag, world y and colour.
     static (bool Active, float Y, string Color) Obj(string scene, string name)
@@ -31,7 +20,7 @@ public class MinimapTests
     public void ActivatingTheHudPlaysTheBootSequenceAndBuildsTheMap()
     {
         var run = GameRun.Play(Hud + Hud + "wait 6\nclick Examination/Team/Join RASONIAN FORCES\nscene [Examination] Minimap\n",
-            d => { foreach (var n in new[] { "power_on", "type", "activated" }) Wav(d, n, 0.05f); });
+            d => { foreach (var n in new[] { "power_on", "type", "activated" }) GameRun.Sound(d, n, 0.05f); });
         var o = run.Output;
         int on = o.IndexOf("play power_on"), type = o.IndexOf("play type"), act = o.IndexOf("play activated");
         Assert.True(on >= 0 && on < type && type < act, o);
@@ -73,7 +62,7 @@ public class MinimapTests
         const string visor = "wait 0.1\nscene [Examination] NvgVisor\n";
         var run = GameRun.Play("menu Examination\n" + Hud + "wait 1\nclick Examination/NVG Color/Red\nset Examination/NVG Enabled true\n" + visor
             + "click Examination/NVG Color/Green\n" + visor + "set Examination/Minimap false\n" + visor + "menu Examination\n",
-            d => Wav(d, "off", 0.05f));
+            d => GameRun.Sound(d, "off", 0.05f));
         var o = run.Output;
         // Not offered before the HUD is powered; offered after (its entries answer).
         Assert.DoesNotContain("NVG Enabled", o.Substring(0, o.IndexOf("mapping HUD powered")));
