@@ -25,8 +25,10 @@ internal static class MedicalSystem
 
     internal static string LocalStateName => LocalProfile.State.DisplayName();
 
-    internal static string LocalVitals => MedicalVitals.FormatBpm(MedicalVitals.GetBpm(
-        LocalProfile.State, LocalProfile.BloodLoss, LocalProfile.TotalTrauma, LocalProfile.HasActiveBleeding));
+    internal static float LocalBpm => MedicalVitals.GetBpm(
+        LocalProfile.State, LocalProfile.BloodLoss, LocalProfile.TotalTrauma, LocalProfile.HasActiveBleeding);
+
+    internal static string LocalVitals => MedicalVitals.FormatBpm(LocalBpm);
 
     /// <summary>
     /// Stocks the supplies and hooks the game's own death and resurrection.
