@@ -16,7 +16,7 @@ namespace Examination
         public string? Primary { get; set; }
         public string? Secondary { get; set; }
         /// <summary>
-        /// Defaults to "back", matching the tooltip that lists the primary as back-worn.
+        /// Defaults to "back"; the tooltip names it beside the primary.
         /// </summary>
         public string PrimaryHolster { get; set; } = "back";
         public string? Item1 { get; set; }

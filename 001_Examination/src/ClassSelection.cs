@@ -215,7 +215,7 @@ namespace Examination
             // Each present field adds a line that starts with a newline, so the extra lines always
             // sit below the description.
             string t = string.Empty;
-            if (!string.IsNullOrEmpty(cls.Primary)) t += $"\nPRIMARY (back): {cls.Primary}";
+            if (!string.IsNullOrEmpty(cls.Primary)) t += $"\nPRIMARY ({cls.PrimaryHolster}): {cls.Primary}";
             if (!string.IsNullOrEmpty(cls.Secondary)) t += $"\nSECONDARY (front): {cls.Secondary}";
             if (!string.IsNullOrEmpty(cls.Avatar)) t += $"\nAVATAR: {cls.Avatar}";
             // An empty Description falls back to the class name, so the tooltip is never empty.

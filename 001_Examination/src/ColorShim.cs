@@ -29,8 +29,8 @@ namespace Examination
                 }
             }
             catch { }
-            // Lengths other than 6 or 8 fall through to white with false; a null input becomes
-            // empty and lands here too.
+            // Lengths other than 6 or 8 and non-hex digits fall through to white with false; a null
+            // input becomes empty and lands here too.
             color = Color.white;
             return false;
         }
@@ -43,9 +43,8 @@ namespace Examination
             if (c >= '0' && c <= '9') return c - '0';
             if (c >= 'a' && c <= 'f') return c - 'a' + 10;
             if (c >= 'A' && c <= 'F') return c - 'A' + 10;
-            // Any non-hex character reads as 0 rather than failing, so "GG0000" parses as black
-            // with a true result.
-            return 0;
+            // Any non-hex character fails the parse, so "GG0000" gives white with a false result.
+            throw new FormatException("not a hex digit: " + c);
         }
     }
 }

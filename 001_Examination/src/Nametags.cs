@@ -62,13 +62,13 @@ namespace Examination
             {
                 // A cleared lock destroys the plate and forgets the id, so the next lock always
                 // builds a fresh one.
-                if (_playerTag != null) { Object.Destroy(_playerTag.gameObject); _playerTag = null; _playerTagShown = null; }
+                if (_playerTag != null) { DestroyTag(_playerTag); _playerTag = null; _playerTagShown = null; }
             }
             else
             {
                 if (_playerTag == null || _playerTagShown != classId)
                 {
-                    if (_playerTag != null) { Object.Destroy(_playerTag.gameObject); _playerTag = null; }
+                    if (_playerTag != null) { DestroyTag(_playerTag); _playerTag = null; }
                     // The shown id is recorded before the lookup, so the plate is rebuilt only
                     // when the id changes or no plate exists.
                     _playerTagShown = classId;
@@ -133,8 +133,16 @@ namespace Examination
         private static void ClearTags()
         {
             for (int i = 0; i < Tags.Count; i++)
-                if (Tags[i] != null) Object.Destroy(Tags[i].gameObject);   // the shared atlas is kept for the next tags
+                if (Tags[i] != null) DestroyTag(Tags[i]);   // the shared atlas is kept for the next tags
             Tags.Clear(); Npcs.Clear(); Heads.Clear();
+        }
+
+        // A tag's own mesh and material go with it; the engine would keep them loaded.
+        private static void DestroyTag(Transform tag)
+        {
+            Object.Destroy(tag.GetComponent<MeshFilter>().sharedMesh);
+            Object.Destroy(tag.GetComponent<MeshRenderer>().sharedMaterial);
+            Object.Destroy(tag.gameObject);
         }
 
         // ---- text-as-geometry: one quad per character, laid out left to right and centred horizontally, each

@@ -47,7 +47,9 @@ public static class PalletIndex
         // The check and the set of _scanning happen under one lock so two callers cannot both
         // start a scan; the task itself runs outside the lock.
         lock (_lock) { if (_scanned || _scanning) return; _scanning = true; }
-        Task.Run(ScanInternal);
+        // The persistent data path may be read on the main thread only, so it is read here.
+        var modIoFolder = ModIoFolder;
+        Task.Run(() => ScanInternal(modIoFolder));
     }
 
     public static bool Ready { get { lock (_lock) return _scanned; } }
@@ -71,7 +73,7 @@ public static class PalletIndex
         return s.Trim();
     }
 
-    private static void ScanInternal()
+    private static void ScanInternal(string modIoFolder)
     {
         // title -> barcode, for avatar crates and for spawnable crates.
         var avatars = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -82,7 +84,7 @@ public static class PalletIndex
         // data path wins over Mods/ under the game folder, which wins over the game's own pallets.
         Collect(GamePallets, files);
         Collect(ModsFolder, files);
-        Collect(ModIoFolder, files);
+        Collect(modIoFolder, files);
 
         for (int i = 0; i < files.Count; i++)
             Parse(files[i], avatars, spawnables);

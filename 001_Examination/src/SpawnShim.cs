@@ -40,7 +40,8 @@ namespace Examination
                                 return;
                             }
                         }
-                        catch { }
+                        // Only the parameter checks are skipped over; a failing spawn reaches the warning below.
+                        catch (Exception e) when (e is not TargetInvocationException && e is not ArgumentException) { }
                     }
                 }
             }

@@ -1192,6 +1192,8 @@ public static class Toc
             if (_panelBodyT != null) _panelBodyT.localPosition = new Vector3(-BoxHalfW + 8f, 2f, -0.001f);
             if (_hudBodyT != null) _hudBodyT.localPosition = new Vector3(-BoxHalfW + 8f, 2f, -0.001f);
             if (_panelGroup != null) _panelGroup.transform.localRotation = Quaternion.identity;
+            if (_panelNormFrame != null) _panelNormFrame.transform.localPosition = Vector3.zero;
+            if (_hudNormFrame != null) _hudNormFrame.transform.localPosition = Vector3.zero;
         }
     }
 }

@@ -38,8 +38,8 @@ namespace Examination
         private static readonly List<string> _tocQueue = new List<string>();
         private static readonly object _tocLock = new object();
         /// <summary>
-        /// Entries are fields joined by \x02 and Poll joins whole entries with \x01, so neither
-        /// character may appear inside a field.
+        /// Entries are fields joined by \x02 and Poll joins whole entries with \x01, so the Apply
+        /// methods turn either character inside a field into a space (see Field).
         /// </summary>
         private static readonly List<string> _ostQueue = new List<string>();          // "senderId\x02name"
         private static readonly List<string> _medicalQueue = new List<string>();      // "caregiverId\x02targetId\x02treatment\x02region"
@@ -227,7 +227,7 @@ namespace Examination
             lock (_tocLock)
             {
                 while (_tocQueue.Count >= 16) _tocQueue.RemoveAt(0);
-                _tocQueue.Add(senderId + "\x02" + voiceName + "\x02" + text);
+                _tocQueue.Add(Field(senderId) + "\x02" + Field(voiceName) + "\x02" + Field(text));
             }
         }
 
@@ -253,7 +253,7 @@ namespace Examination
         public static void ApplyOstRemote(string senderId, string name)
         {
             // The cap is also 16 here, dropping the oldest entry first.
-            lock (_tocLock) { while (_ostQueue.Count >= 16) _ostQueue.RemoveAt(0); _ostQueue.Add(senderId + "\x02" + name); }
+            lock (_tocLock) { while (_ostQueue.Count >= 16) _ostQueue.RemoveAt(0); _ostQueue.Add(Field(senderId) + "\x02" + Field(name)); }
         }
 
         // ----- Team MEDICAL relay: medical markers for players' rigs (per-player) -----
@@ -292,8 +292,11 @@ namespace Examination
         {
             // The cap is also 16 here. Each entry is caregiver, target, treatment and region
             // joined by \x02.
-            lock (_tocLock) { while (_medicalQueue.Count >= 16) _medicalQueue.RemoveAt(0); _medicalQueue.Add(caregiverId + "\x02" + targetId + "\x02" + treatment + "\x02" + region); }
+            lock (_tocLock) { while (_medicalQueue.Count >= 16) _medicalQueue.RemoveAt(0); _medicalQueue.Add(Field(caregiverId) + "\x02" + Field(targetId) + "\x02" + Field(treatment) + "\x02" + Field(region)); }
         }
+
+        // A separator sent inside a field would split it into further fields or entries.
+        private static string Field(string value) => (value ?? "").Replace('\x01', ' ').Replace('\x02', ' ');
 
         /// <summary>
         /// Spawn a Barcode item for the whole lobby via LabFusion's networked asset spawner (reflection - cross-version safe).

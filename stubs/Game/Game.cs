@@ -30,6 +30,7 @@ static partial class Game
     static void Main(string[] args)
     {
         Console.OutputEncoding = Encoding.UTF8;
+        World.MainThread = Environment.CurrentManagedThreadId;
         LoadMods();
         AssetWarehouse.Init();
         BuildPlayer();

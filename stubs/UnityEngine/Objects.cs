@@ -182,6 +182,7 @@ namespace UnityEngine
     public static class World
     {
         public static readonly List<GameObject> Live = new();
+        public static int MainThread { get; set; } // the engine's main thread; 0 until the game marks it
         private static readonly List<(Object Obj, float At)> Pending = new();
 
         internal static void Destroy(Object obj, float delay)
@@ -239,9 +240,14 @@ namespace UnityEngine
         public static int frameCount { get; set; }
     }
 
+    public class UnityException : Exception { public UnityException(string message) : base(message) { } }
+
     public static class Application
     {
-        public static string persistentDataPath => System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "persistent");
+        // As in Unity, the path is read on the main thread only (the one the game marks).
+        public static string persistentDataPath => World.MainThread == 0 || Environment.CurrentManagedThreadId == World.MainThread
+            ? System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "persistent")
+            : throw new UnityException("get_persistentDataPath can only be called from the main thread.");
     }
 
     public static class GUIUtility

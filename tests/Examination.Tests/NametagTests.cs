@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using UnityEngine;
 using Xunit;
 
 namespace Examination.Tests;
@@ -26,5 +29,19 @@ public class NametagTests
         Assert.Equal(2, Regex.Matches(locked.Substring(0, locked.Length - unlocked.Length), "ClassNametag").Count);
         // Unlocked by the level, the player picks a class with an empty tag: no plate over them.
         Assert.Single(Regex.Matches(unlocked, "ClassNametag"));
+    }
+
+    [Fact]
+    public void ClearedTagsTakeTheirMeshAndMaterialWithThem()
+    {
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static;
+        var tag = (Transform)typeof(Nametags).GetMethod("BuildTag", Private).Invoke(null, new object[] { "[MED]", Color.red });
+        ((List<Transform>)typeof(Nametags).GetField("Tags", Private).GetValue(null)).Add(tag);
+        var mesh = tag.GetComponent<MeshFilter>().mesh;
+        var material = tag.GetComponent<MeshRenderer>().material;
+        typeof(Nametags).GetMethod("ClearTags", Private).Invoke(null, null);
+        World.EndFrame();
+        Assert.False(mesh);
+        Assert.False(material);
     }
 }

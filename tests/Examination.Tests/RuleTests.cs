@@ -53,8 +53,7 @@ public class RuleTests
         Assert.Equal((1f, 128 / 255f, 0f, 1f), (c.r, c.g, c.b, c.a));
         Assert.True(ColorShim.TryParseHtml("00ff0080", out c));
         Assert.Equal(128 / 255f, c.a);
-        Assert.True(ColorShim.TryParseHtml("GG0000", out c));
-        Assert.Equal(0f, c.r);
+        Assert.False(ColorShim.TryParseHtml("GG0000", out c));
         Assert.False(ColorShim.TryParseHtml("#FFF", out c));
         Assert.Equal(UnityEngine.Color.white, c);
         Assert.False(ColorShim.TryParseHtml(null, out _));

@@ -59,14 +59,17 @@ public class TocTests
             "set Examination/TOC/TRANSMIT \"Hello\"\nclick Examination/TOC/PRESET LINES/4: ENEMY SPOTTED.\n" +
             "click Examination/Team/Join RASONIAN FORCES\nrecv 1 ExamTocMessage x \"\" \"Hold\"\nwait 0.5\nscene TocHud\n" +
             "click Examination/Team/Join MENLONIAN FORCES\nrecv 2 ExamTocMessage 77 \"\" \"Fake\"\nrecv 2 ExamOstMessage 77 ost_theme\nwait 0.5\nscene TocHud\n" +
-            "recv 1 ExamTocMessage x \"\" \"Hold\"\nrecv 1 ExamOstMessage x ost_theme\nwait 1.5\nscene TocHud\n",
+            "recv 1 ExamTocMessage x \"\" \"Hold\"\nrecv 1 ExamOstMessage x ost_theme\nwait 1.5\nscene TocHud\n" +
+            "recv 1 ExamTocMessage x \"\" \"Hold\u0002on\"\nwait 2\nscene TocHud\n",
             dir => { Operator(dir); GameRun.Sound(dir, "ost_theme", 1f); });
         Assert.Contains("transmit denied", run.Output);
         Assert.Contains("preset denied", run.Output);
         Assert.DoesNotContain("-> other clients: ExamTocMessage 50", run.Output);
         Assert.Contains("-> other clients: ExamTocMessage 88||Fake", run.Output); // the host names the real sender
         Assert.Equal(2, run.Output.Split("no object named TocHud").Length - 1);
-        Assert.Contains("verts=24 ", Body(run)); // "> HOLD"
+        var bodies = run.Output.Split('\n').Where(l => l.StartsWith("  TocBody ")).ToArray();
+        Assert.Contains("verts=24 ", bodies[0]); // "> HOLD"
+        Assert.Contains("verts=36 ", Body(run)); // "> HOLD ON": a field separator in the text stays in the line
         Assert.Single(run.Output.Split('\n'), l => l.StartsWith("[Audio] play ost_theme"));
     }
 
