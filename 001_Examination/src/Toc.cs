@@ -72,7 +72,7 @@ public static class Toc
     private const int WrapW = 26;
     private const int MaxLines = 2;
 
-    private static readonly Color TocGreen = new Color(0.92f, 0.92f, 0.92f, 1f);
+    private static readonly Color TocBodyText = new Color(0.92f, 0.92f, 0.92f, 1f);
     private static readonly Color TocChrome = new Color(0.04f, 0.05f, 0.045f, 1f);
     private static readonly Color TocHeadText = new Color(0.50f, 0.52f, 0.50f, 1f);
     private static readonly Color TocScrew = new Color(0.45f, 0.47f, 0.45f, 1f);
@@ -232,7 +232,7 @@ public static class Toc
         var chrome = _urgent ? UrgentChrome : TocChrome;
         var screw = _urgent ? UrgentScrew : TocScrew;
         var head = _urgent ? UrgentText : TocHeadText;
-        var body = _urgent ? UrgentText : TocGreen;
+        var body = _urgent ? UrgentText : TocBodyText;
         var pulse = _urgent ? UrgentPulse : TocPulse;
         // In the normal style the scan band is plain white at 0.07 alpha, matching its starting
         // material.
@@ -496,7 +496,7 @@ public static class Toc
         _panelHeaderMat.mainTexture = Atlas();
         BuildLines(headerF, new List<string> { "TOC // MGF NET" });
 
-        _panelBodyMat = new Material(shader) { hideFlags = HideFlags.HideAndDontSave, color = TocGreen };
+        _panelBodyMat = new Material(shader) { hideFlags = HideFlags.HideAndDontSave, color = TocBodyText };
         var body = AddText(_panelGroup, "TocBody", shader, _panelBodyMat, 3015, out _panelBodyF);
         body.transform.localPosition = new Vector3(-BoxHalfW + 8f, 2f, -0.001f);
         body.transform.localScale = new Vector3(0.36f, 0.36f, 1f);
@@ -537,7 +537,7 @@ public static class Toc
         _hudHeaderMat.mainTexture = Atlas();
         BuildLines(headerF, new List<string> { "TOC // MGF NET" });
 
-        _hudBodyMat = new Material(shader) { hideFlags = HideFlags.HideAndDontSave, color = TocGreen };
+        _hudBodyMat = new Material(shader) { hideFlags = HideFlags.HideAndDontSave, color = TocBodyText };
         var body = AddText(_hudGroup, "TocBody", shader, _hudBodyMat, 3015, out _hudBodyF);
         body.transform.localPosition = new Vector3(-BoxHalfW + 8f, 2f, -0.001f);
         body.transform.localScale = new Vector3(0.36f, 0.36f, 1f);
