@@ -150,7 +150,7 @@ public static class Toc
         return _atlas != null ? _atlas : (_atlas = Minimap.BuildFontAtlas(TocOrder, TocRows, 36, 0f, 0f, false, 6));
     }
 
-    private static Shader Sprites()
+    private static Shader SpriteShader()
     {
         var shader = Shader.Find("Sprites/Default");
         if (shader == null) shader = Shader.Find("Unlit/Transparent");
@@ -467,7 +467,7 @@ public static class Toc
         // simply retried on later frames.
         var parent = Minimap.Root != null ? Minimap.Root.transform : null;
         if (parent == null) return;
-        var shader = Sprites();
+        var shader = SpriteShader();
         if (shader == null) return;
 
         _panelGroup = new GameObject("TocPanel") { hideFlags = HideFlags.HideAndDontSave };
@@ -508,7 +508,7 @@ public static class Toc
     private static void EnsureHud()
     {
         if (_hudGroup != null) return;
-        var shader = Sprites();
+        var shader = SpriteShader();
         if (shader == null) return;
 
         _hudGroup = new GameObject("TocHud") { hideFlags = HideFlags.HideAndDontSave };
