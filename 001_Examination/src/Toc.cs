@@ -116,7 +116,7 @@ public static class Toc
 
     private static string[][] BuildTocRows()
     {
-        var first51 = Minimap.BootRows;
+        var bootRows = Minimap.BootRows;
         var tail = new string[][]
         {
             new[] { "00111", "00001", "00001", "00001", "10001", "10001", "01110" }, // J
@@ -133,9 +133,9 @@ public static class Toc
             new[] { "00000", "00100", "00100", "11111", "00100", "00100", "00000" }, // +
             new[] { "00000", "00000", "11111", "00000", "11111", "00000", "00000" }, // =
         };
-        var all = new string[first51.Length + tail.Length][];
-        for (var i = 0; i < first51.Length; i++) all[i] = first51[i];
-        for (var i = 0; i < tail.Length; i++) all[first51.Length + i] = tail[i];
+        var all = new string[bootRows.Length + tail.Length][];
+        for (var i = 0; i < bootRows.Length; i++) all[i] = bootRows[i];
+        for (var i = 0; i < tail.Length; i++) all[bootRows.Length + i] = tail[i];
         return all;
     }
 
