@@ -325,18 +325,18 @@ public static class Toc
         var cols = new Color[total * 4];
         var tris = new int[total * 6];
         // The atlas is one row with TocOrder.Length equal-width cells. The UV width per glyph is
-        // 1/length, and glyph idx spans idx*s to (idx+1)*s.
-        var s = 1f / TocOrder.Length;
+        // 1/length, and glyph idx spans idx*cellWidth to (idx+1)*cellWidth.
+        var cellWidth = 1f / TocOrder.Length;
         var quad = 0;
         const float lineSpacing = 16f;
         const float charAdvance = 14.6f; // the glyph quad is 11.4 units wide; the rest is spacing
         for (var li = 0; li < lines.Count; li++)
         {
-            var s2 = lines[li];
+            var line = lines[li];
             var y = -li * lineSpacing;
-            for (var ci = 0; ci < s2.Length; ci++)
+            for (var ci = 0; ci < line.Length; ci++)
             {
-                var idx = TocOrder.IndexOf(s2[ci]);
+                var idx = TocOrder.IndexOf(line[ci]);
                 // A character not in TocOrder is drawn with the last glyph ('=').
                 if (idx < 0) idx = TocOrder.Length - 1;
                 var x = ci * charAdvance;
@@ -345,10 +345,10 @@ public static class Toc
                 verts[o + 1] = new Vector3(x + 11.4f, y - 8f, 0f);
                 verts[o + 2] = new Vector3(x, y + 8f, 0f);
                 verts[o + 3] = new Vector3(x + 11.4f, y + 8f, 0f);
-                uvs[o] = new Vector2(idx * s, 1f);
-                uvs[o + 1] = new Vector2((idx + 1) * s, 1f);
-                uvs[o + 2] = new Vector2(idx * s, 0f);
-                uvs[o + 3] = new Vector2((idx + 1) * s, 0f);
+                uvs[o] = new Vector2(idx * cellWidth, 1f);
+                uvs[o + 1] = new Vector2((idx + 1) * cellWidth, 1f);
+                uvs[o + 2] = new Vector2(idx * cellWidth, 0f);
+                uvs[o + 3] = new Vector2((idx + 1) * cellWidth, 0f);
                 cols[o] = Color.white; cols[o + 1] = Color.white; cols[o + 2] = Color.white; cols[o + 3] = Color.white;
                 var tq = quad * 6;
                 // Each glyph is two triangles over its four vertices, wound the same way as in
