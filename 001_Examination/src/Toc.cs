@@ -271,9 +271,9 @@ public static class Toc
             var c = revealed[i];
             if (c == '.' || c == '!' || c == '?') { cut = i + 1; break; }
         }
-        var t = cut >= 0 ? revealed.Substring(cut).TrimStart() : revealed;
-        if (t.Length == 0) t = revealed.Trim();
-        var all = Wrap(t, WrapW);
+        var sentence = cut >= 0 ? revealed.Substring(cut).TrimStart() : revealed;
+        if (sentence.Length == 0) sentence = revealed.Trim();
+        var all = Wrap(sentence, WrapW);
         // Only the last MaxLines (2) wrapped lines are kept. The "> " prompt goes only on a line
         // that is also the first of the sentence, so older lines scroll away under it.
         var start = Math.Max(0, all.Count - MaxLines);
@@ -1077,11 +1077,11 @@ public static class Toc
         _nextTocWatch = Time.unscaledTime + 2f;
         try
         {
-            var p = Path.Combine(Data.Dir, "toc.json");
-            if (!File.Exists(p)) return;
-            var w = File.GetLastWriteTimeUtc(p);
-            if (w == _tocLastWrite) return;
-            _tocLastWrite = w;
+            var path = Path.Combine(Data.Dir, "toc.json");
+            if (!File.Exists(path)) return;
+            var writeTime = File.GetLastWriteTimeUtc(path);
+            if (writeTime == _tocLastWrite) return;
+            _tocLastWrite = writeTime;
             LoadConfig();
         }
         catch { }
