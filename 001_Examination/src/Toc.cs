@@ -1043,15 +1043,14 @@ public static class Toc
         PollOst();
         DriveTyping();
         EnsurePanel();
-        var typing = _state != MsgState.Idle;
+        var onScreen = _state != MsgState.Idle;
 
         // Small HUD chip in front of the player, only while a message is on screen.
-        var showHud = typing;
-        if (showHud) EnsureHud();
+        if (onScreen) EnsureHud();
         if (_hudGroup != null)
         {
-            if (_hudGroup.activeSelf != showHud) _hudGroup.SetActive(showHud);
-            if (showHud && LocalPlayer.Head != null)
+            if (_hudGroup.activeSelf != onScreen) _hudGroup.SetActive(onScreen);
+            if (onScreen && LocalPlayer.Head != null)
             {
                 var head = LocalPlayer.Head;
                 // The HUD chip uses the level forward direction, so looking up or down doesn't
@@ -1067,7 +1066,7 @@ public static class Toc
         }
 
         RepairTextures();
-        if (typing) UpdateAnim();
+        if (onScreen) UpdateAnim();
     }
 
     private static void WatchConfig()
