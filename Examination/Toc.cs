@@ -72,7 +72,7 @@ public static class Toc
     private const int WrapW = 26;
     private const int MaxLines = 2;
 
-    private static readonly Color TocGreen = new Color(0.92f, 0.92f, 0.92f, 1f);
+    private static readonly Color TocBodyText = new Color(0.92f, 0.92f, 0.92f, 1f);
     private static readonly Color TocChrome = new Color(0.04f, 0.05f, 0.045f, 1f);
     private static readonly Color TocHeadText = new Color(0.50f, 0.52f, 0.50f, 1f);
     private static readonly Color TocScrew = new Color(0.45f, 0.47f, 0.45f, 1f);
@@ -116,7 +116,7 @@ public static class Toc
 
     private static string[][] BuildTocRows()
     {
-        var first51 = Minimap.BootRows;
+        var bootRows = Minimap.BootRows;
         var tail = new string[][]
         {
             new[] { "00111", "00001", "00001", "00001", "10001", "10001", "01110" }, // J
@@ -133,9 +133,9 @@ public static class Toc
             new[] { "00000", "00100", "00100", "11111", "00100", "00100", "00000" }, // +
             new[] { "00000", "00000", "11111", "00000", "11111", "00000", "00000" }, // =
         };
-        var all = new string[first51.Length + tail.Length][];
-        for (var i = 0; i < first51.Length; i++) all[i] = first51[i];
-        for (var i = 0; i < tail.Length; i++) all[first51.Length + i] = tail[i];
+        var all = new string[bootRows.Length + tail.Length][];
+        for (var i = 0; i < bootRows.Length; i++) all[i] = bootRows[i];
+        for (var i = 0; i < tail.Length; i++) all[bootRows.Length + i] = tail[i];
         return all;
     }
 
@@ -150,7 +150,7 @@ public static class Toc
         return _atlas != null ? _atlas : (_atlas = Minimap.BuildFontAtlas(TocOrder, TocRows, 36, 0f, 0f, false, 6));
     }
 
-    private static Shader Sprites()
+    private static Shader SpriteShader()
     {
         var shader = Shader.Find("Sprites/Default");
         if (shader == null) shader = Shader.Find("Unlit/Transparent");
@@ -232,7 +232,7 @@ public static class Toc
         var chrome = _urgent ? UrgentChrome : TocChrome;
         var screw = _urgent ? UrgentScrew : TocScrew;
         var head = _urgent ? UrgentText : TocHeadText;
-        var body = _urgent ? UrgentText : TocGreen;
+        var body = _urgent ? UrgentText : TocBodyText;
         var pulse = _urgent ? UrgentPulse : TocPulse;
         // In the normal style the scan band is plain white at 0.07 alpha, matching its starting
         // material.
@@ -271,9 +271,9 @@ public static class Toc
             var c = revealed[i];
             if (c == '.' || c == '!' || c == '?') { cut = i + 1; break; }
         }
-        var t = cut >= 0 ? revealed.Substring(cut).TrimStart() : revealed;
-        if (t.Length == 0) t = revealed.Trim();
-        var all = Wrap(t, WrapW);
+        var sentence = cut >= 0 ? revealed.Substring(cut).TrimStart() : revealed;
+        if (sentence.Length == 0) sentence = revealed.Trim();
+        var all = Wrap(sentence, WrapW);
         // Only the last MaxLines (2) wrapped lines are kept. The "> " prompt goes only on a line
         // that is also the first of the sentence, so older lines scroll away under it.
         var start = Math.Max(0, all.Count - MaxLines);
@@ -325,18 +325,18 @@ public static class Toc
         var cols = new Color[total * 4];
         var tris = new int[total * 6];
         // The atlas is one row with TocOrder.Length equal-width cells. The UV width per glyph is
-        // 1/length, and glyph idx spans idx*s to (idx+1)*s.
-        var s = 1f / TocOrder.Length;
+        // 1/length, and glyph idx spans idx*cellWidth to (idx+1)*cellWidth.
+        var cellWidth = 1f / TocOrder.Length;
         var quad = 0;
         const float lineSpacing = 16f;
         const float charAdvance = 14.6f; // the glyph quad is 11.4 units wide; the rest is spacing
         for (var li = 0; li < lines.Count; li++)
         {
-            var s2 = lines[li];
+            var line = lines[li];
             var y = -li * lineSpacing;
-            for (var ci = 0; ci < s2.Length; ci++)
+            for (var ci = 0; ci < line.Length; ci++)
             {
-                var idx = TocOrder.IndexOf(s2[ci]);
+                var idx = TocOrder.IndexOf(line[ci]);
                 // A character not in TocOrder is drawn with the last glyph ('=').
                 if (idx < 0) idx = TocOrder.Length - 1;
                 var x = ci * charAdvance;
@@ -345,10 +345,10 @@ public static class Toc
                 verts[o + 1] = new Vector3(x + 11.4f, y - 8f, 0f);
                 verts[o + 2] = new Vector3(x, y + 8f, 0f);
                 verts[o + 3] = new Vector3(x + 11.4f, y + 8f, 0f);
-                uvs[o] = new Vector2(idx * s, 1f);
-                uvs[o + 1] = new Vector2((idx + 1) * s, 1f);
-                uvs[o + 2] = new Vector2(idx * s, 0f);
-                uvs[o + 3] = new Vector2((idx + 1) * s, 0f);
+                uvs[o] = new Vector2(idx * cellWidth, 1f);
+                uvs[o + 1] = new Vector2((idx + 1) * cellWidth, 1f);
+                uvs[o + 2] = new Vector2(idx * cellWidth, 0f);
+                uvs[o + 3] = new Vector2((idx + 1) * cellWidth, 0f);
                 cols[o] = Color.white; cols[o + 1] = Color.white; cols[o + 2] = Color.white; cols[o + 3] = Color.white;
                 var tq = quad * 6;
                 // Each glyph is two triangles over its four vertices, wound the same way as in
@@ -467,7 +467,7 @@ public static class Toc
         // simply retried on later frames.
         var parent = Minimap.Root != null ? Minimap.Root.transform : null;
         if (parent == null) return;
-        var shader = Sprites();
+        var shader = SpriteShader();
         if (shader == null) return;
 
         _panelGroup = new GameObject("TocPanel") { hideFlags = HideFlags.HideAndDontSave };
@@ -496,7 +496,7 @@ public static class Toc
         _panelHeaderMat.mainTexture = Atlas();
         BuildLines(headerF, new List<string> { "TOC // MGF NET" });
 
-        _panelBodyMat = new Material(shader) { hideFlags = HideFlags.HideAndDontSave, color = TocGreen };
+        _panelBodyMat = new Material(shader) { hideFlags = HideFlags.HideAndDontSave, color = TocBodyText };
         var body = AddText(_panelGroup, "TocBody", shader, _panelBodyMat, 3015, out _panelBodyF);
         body.transform.localPosition = new Vector3(-BoxHalfW + 8f, 2f, -0.001f);
         body.transform.localScale = new Vector3(0.36f, 0.36f, 1f);
@@ -508,7 +508,7 @@ public static class Toc
     private static void EnsureHud()
     {
         if (_hudGroup != null) return;
-        var shader = Sprites();
+        var shader = SpriteShader();
         if (shader == null) return;
 
         _hudGroup = new GameObject("TocHud") { hideFlags = HideFlags.HideAndDontSave };
@@ -537,7 +537,7 @@ public static class Toc
         _hudHeaderMat.mainTexture = Atlas();
         BuildLines(headerF, new List<string> { "TOC // MGF NET" });
 
-        _hudBodyMat = new Material(shader) { hideFlags = HideFlags.HideAndDontSave, color = TocGreen };
+        _hudBodyMat = new Material(shader) { hideFlags = HideFlags.HideAndDontSave, color = TocBodyText };
         var body = AddText(_hudGroup, "TocBody", shader, _hudBodyMat, 3015, out _hudBodyF);
         body.transform.localPosition = new Vector3(-BoxHalfW + 8f, 2f, -0.001f);
         body.transform.localScale = new Vector3(0.36f, 0.36f, 1f);
@@ -1043,15 +1043,14 @@ public static class Toc
         PollOst();
         DriveTyping();
         EnsurePanel();
-        var typing = _state != MsgState.Idle;
+        var onScreen = _state != MsgState.Idle;
 
         // Small HUD chip in front of the player, only while a message is on screen.
-        var showHud = typing;
-        if (showHud) EnsureHud();
+        if (onScreen) EnsureHud();
         if (_hudGroup != null)
         {
-            if (_hudGroup.activeSelf != showHud) _hudGroup.SetActive(showHud);
-            if (showHud && LocalPlayer.Head != null)
+            if (_hudGroup.activeSelf != onScreen) _hudGroup.SetActive(onScreen);
+            if (onScreen && LocalPlayer.Head != null)
             {
                 var head = LocalPlayer.Head;
                 // The HUD chip uses the level forward direction, so looking up or down doesn't
@@ -1067,7 +1066,7 @@ public static class Toc
         }
 
         RepairTextures();
-        if (typing) UpdateAnim();
+        if (onScreen) UpdateAnim();
     }
 
     private static void WatchConfig()
@@ -1077,11 +1076,11 @@ public static class Toc
         _nextTocWatch = Time.unscaledTime + 2f;
         try
         {
-            var p = Path.Combine(Data.Dir, "toc.json");
-            if (!File.Exists(p)) return;
-            var w = File.GetLastWriteTimeUtc(p);
-            if (w == _tocLastWrite) return;
-            _tocLastWrite = w;
+            var path = Path.Combine(Data.Dir, "toc.json");
+            if (!File.Exists(path)) return;
+            var writeTime = File.GetLastWriteTimeUtc(path);
+            if (writeTime == _tocLastWrite) return;
+            _tocLastWrite = writeTime;
             LoadConfig();
         }
         catch { }
