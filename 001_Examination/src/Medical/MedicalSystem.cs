@@ -121,18 +121,18 @@ internal static class MedicalSystem
             return;
         }
 
-        string local = FusionSync.LocalPlatformId();
+        string localId = FusionSync.LocalPlatformId();
         foreach (string entry in polled.Split('\x01'))
         {
             // caregiver, target, treatment, region
-            string[] f = entry.Split('\x02');
-            if (f.Length < 4 || local.Length == 0 || f[1] != local || !Enum.TryParse(f[2], out MedicalTreatmentType type))
+            string[] fields = entry.Split('\x02');
+            if (fields.Length < 4 || localId.Length == 0 || fields[1] != localId || !Enum.TryParse(fields[2], out MedicalTreatmentType type))
             {
                 continue;
             }
 
-            MedicalBodyRegion? region = Enum.TryParse(f[3], out MedicalBodyRegion r) ? r : null;
-            string caregiver = (FusionSync.TryGetRigOfPlatform(f[0], out GameObject rig) ? FusionSync.PlayerNameOf(rig) : null) ?? f[0];
+            MedicalBodyRegion? region = Enum.TryParse(fields[3], out MedicalBodyRegion parsedRegion) ? parsedRegion : null;
+            string caregiver = (FusionSync.TryGetRigOfPlatform(fields[0], out GameObject rig) ? FusionSync.PlayerNameOf(rig) : null) ?? fields[0];
             bool ok = LocalProfile.ApplyTreatment(type, region, Settings, now, out string detail);
             Main.Instance?.LoggerInstance.Msg("Examination medical: " + caregiver + " treated you with " + type.DisplayName()
                 + " | " + (ok ? "OK" : "FAILED") + " | " + detail);
