@@ -127,8 +127,8 @@ namespace Examination.Medical
                 float worstLeg = Mathf.Max(left, right);
                 // Having both legs above 20 trauma adds a flat 0.12 penalty. For example, legs at
                 // 50 and 30 give 1 − 0.325 − 0.12 = 0.555.
-                float mismatch = Mathf.Min(left, right) > 20.0f ? 0.12f : 0.0f;
-                float raw = Mathf.Clamp(1.0f - worstLeg * 0.0065f - mismatch, 0.35f, 1.0f);
+                float bothLegsPenalty = Mathf.Min(left, right) > 20.0f ? 0.12f : 0.0f;
+                float raw = Mathf.Clamp(1.0f - worstLeg * 0.0065f - bothLegsPenalty, 0.35f, 1.0f);
                 // Morphine removes the leg penalty entirely, with a floor of 0.35 when morphine is
                 // not active.
                 return MorphineActive ? 1.0f : raw;
@@ -169,9 +169,9 @@ namespace Examination.Medical
             // adds 0.02, up to 0.08. For example, 60 trauma across 3 wounds gives 1 − 0.14 − 0.06
             // − 0.04 = 0.76. The result never drops below 0.65.
             float directPenalty = 0.14f;
-            float injuryPenalty = Mathf.Clamp(status.Trauma * 0.001f, 0.0f, 0.1f);
-            float multiSiteBonus = Mathf.Clamp((status.Injuries.Count - 1) * 0.02f, 0.0f, 0.08f);
-            return Mathf.Clamp(1.0f - directPenalty - injuryPenalty - multiSiteBonus, 0.65f, 1.0f);
+            float traumaPenalty = Mathf.Clamp(status.Trauma * 0.001f, 0.0f, 0.1f);
+            float extraWoundPenalty = Mathf.Clamp((status.Injuries.Count - 1) * 0.02f, 0.0f, 0.08f);
+            return Mathf.Clamp(1.0f - directPenalty - traumaPenalty - extraWoundPenalty, 0.65f, 1.0f);
         }
 
         internal void Reset(float now, string reason)
