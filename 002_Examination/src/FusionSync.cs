@@ -32,11 +32,11 @@ namespace Examination
         private static PropertyInfo? _hasRigProp;
         private static PropertyInfo? _usernameProp;  // PlayerId.Username (the online nickname)
         /// <summary>
-        /// The TOC, OST and medical queues all share _tocLock, because message handlers and the
+        /// The TOC, OST and medical queues all share _queueLock, because message handlers and the
         /// Poll methods may run on different threads.
         /// </summary>
         private static readonly List<string> _tocQueue = new List<string>();
-        private static readonly object _tocLock = new object();
+        private static readonly object _queueLock = new object();
         /// <summary>
         /// Entries are fields joined by \x02 and Poll joins whole entries with \x01, so the Apply
         /// methods turn either character inside a field into a space (see Field).
@@ -211,7 +211,7 @@ namespace Examination
 
         public static string? PollToc()
         {
-            lock (_tocLock)
+            lock (_queueLock)
             {
                 if (_tocQueue.Count == 0) return null;
                 // Returns every pending line in one string separated by \x01, oldest first, and
@@ -224,7 +224,7 @@ namespace Examination
 
         public static void ApplyTocRemote(string senderId, string voiceName, string text)
         {
-            lock (_tocLock)
+            lock (_queueLock)
             {
                 while (_tocQueue.Count >= 16) _tocQueue.RemoveAt(0);
                 _tocQueue.Add(Field(senderId) + "\x02" + Field(voiceName) + "\x02" + Field(text));
@@ -247,13 +247,13 @@ namespace Examination
         public static string? PollOst()
         {
             // This has the same drain-and-join behaviour as PollToc, under the shared lock.
-            lock (_tocLock) { if (_ostQueue.Count == 0) return null; var joined = string.Join("\x01", _ostQueue); _ostQueue.Clear(); return joined; }
+            lock (_queueLock) { if (_ostQueue.Count == 0) return null; var joined = string.Join("\x01", _ostQueue); _ostQueue.Clear(); return joined; }
         }
 
         public static void ApplyOstRemote(string senderId, string name)
         {
             // The cap is also 16 here, dropping the oldest entry first.
-            lock (_tocLock) { while (_ostQueue.Count >= 16) _ostQueue.RemoveAt(0); _ostQueue.Add(Field(senderId) + "\x02" + Field(name)); }
+            lock (_queueLock) { while (_ostQueue.Count >= 16) _ostQueue.RemoveAt(0); _ostQueue.Add(Field(senderId) + "\x02" + Field(name)); }
         }
 
         // ----- Team MEDICAL relay: medical markers for players' rigs (per-player) -----
@@ -285,14 +285,14 @@ namespace Examination
         public static string? PollMedical()
         {
             // This has the same drain-and-join behaviour as PollToc, under the shared lock.
-            lock (_tocLock) { if (_medicalQueue.Count == 0) return null; var joined = string.Join("\x01", _medicalQueue); _medicalQueue.Clear(); return joined; }
+            lock (_queueLock) { if (_medicalQueue.Count == 0) return null; var joined = string.Join("\x01", _medicalQueue); _medicalQueue.Clear(); return joined; }
         }
 
         public static void ApplyMedicalRemote(string caregiverId, string targetId, string treatment, string region)
         {
             // The cap is also 16 here. Each entry is caregiver, target, treatment and region
             // joined by \x02.
-            lock (_tocLock) { while (_medicalQueue.Count >= 16) _medicalQueue.RemoveAt(0); _medicalQueue.Add(Field(caregiverId) + "\x02" + Field(targetId) + "\x02" + Field(treatment) + "\x02" + Field(region)); }
+            lock (_queueLock) { while (_medicalQueue.Count >= 16) _medicalQueue.RemoveAt(0); _medicalQueue.Add(Field(caregiverId) + "\x02" + Field(targetId) + "\x02" + Field(treatment) + "\x02" + Field(region)); }
         }
 
         // A separator sent inside a field would split it into further fields or entries.
