@@ -30,7 +30,7 @@ namespace Examination
         private static PropertyInfo? _rigRefsProp;
         private static PropertyInfo? _rigManagerProp;
         private static PropertyInfo? _hasRigProp;
-        private static PropertyInfo? _usernameProp;  // PlayerId.Username (the online nickname)
+        private static PropertyInfo? _usernameProp;  // NetworkPlayer.Username (the online nickname)
         /// <summary>
         /// The TOC, OST and medical queues all share _queueLock, because message handlers and the
         /// Poll methods may run on different threads.
@@ -416,14 +416,14 @@ namespace Examination
 
                 var args = new object[] { smallId, null! };
                 if (!(bool)_tryGetPlayer.Invoke(null, args) || args[1] == null) return false;
-                var playerId = args[1];
-                var pidType = playerId.GetType();
+                var player = args[1];
+                var playerType = player.GetType();
                 // HasRig and RigRefs are resolved together, once, from the first player's runtime
                 // type. If HasRig is missing, RigRefs is never looked up.
-                if (_hasRigProp == null) { _hasRigProp = pidType.GetProperty("HasRig"); _rigRefsProp = pidType.GetProperty("RigRefs"); }
+                if (_hasRigProp == null) { _hasRigProp = playerType.GetProperty("HasRig"); _rigRefsProp = playerType.GetProperty("RigRefs"); }
                 // When HasRig is absent, the check is skipped and RigRefs decides on its own.
-                if (_hasRigProp != null && !(bool)_hasRigProp.GetValue(playerId)) return false;
-                var refs = _rigRefsProp != null ? _rigRefsProp.GetValue(playerId) : null;
+                if (_hasRigProp != null && !(bool)_hasRigProp.GetValue(player)) return false;
+                var refs = _rigRefsProp != null ? _rigRefsProp.GetValue(player) : null;
                 if (refs == null) return false;
                 if (_rigManagerProp == null) _rigManagerProp = refs.GetType().GetProperty("RigManager");
                 var rm = _rigManagerProp != null ? _rigManagerProp.GetValue(refs) : null;
