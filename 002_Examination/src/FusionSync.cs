@@ -309,8 +309,8 @@ namespace Examination
                 // Only when the current level is networked.
                 var sceneType = typeof(NetworkInfo).Assembly.GetType("LabFusion.Scene.NetworkSceneManager");
                 // A missing type or property counts as not networked and returns false.
-                var isNet = sceneType?.GetProperty("IsLevelNetworked", BindingFlags.Public | BindingFlags.Static);
-                if (isNet == null || !(bool)isNet.GetValue(null)) return false;
+                var isNetworkedProp = sceneType?.GetProperty("IsLevelNetworked", BindingFlags.Public | BindingFlags.Static);
+                if (isNetworkedProp == null || !(bool)isNetworkedProp.GetValue(null)) return false;
 
                 var asm = typeof(NetworkInfo).Assembly;
                 var spawnerType = asm.GetType("LabFusion.Marrow.Pool.LocalAssetSpawner");
@@ -368,8 +368,8 @@ namespace Examination
         {
             // Only public instance fields are matched. A property with the same name is not found
             // and is skipped.
-            var f = instance.GetType().GetField(name, BindingFlags.Public | BindingFlags.Instance);
-            if (f != null) f.SetValue(instance, value);
+            var field = instance.GetType().GetField(name, BindingFlags.Public | BindingFlags.Instance);
+            if (field != null) field.SetValue(instance, value);
         }
 
         private static int FactionOfInternal(GameObject rig)
