@@ -149,7 +149,7 @@ namespace Examination
                 if (_usernameProp == null) _usernameProp = args[1].GetType().GetProperty("Username");
                 var name = _usernameProp != null ? _usernameProp.GetValue(args[1]) : null;
                 // An empty nickname is treated as unknown, the same as null.
-                return (name as string) is string s && s.Length > 0 ? s : null;
+                return name is string s && s.Length > 0 ? s : null;
             }
             catch { return null; }
         }
@@ -185,7 +185,7 @@ namespace Examination
                     // search.
                     if (pid != null && pid.PlatformID == platformId && TryGetRig(kv.Key, out var rm) && rm != null)
                     {
-                        rig = rm!.gameObject; return true;
+                        rig = rm.gameObject; return true;
                     }
                 }
                 catch { }
