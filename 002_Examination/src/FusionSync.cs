@@ -405,11 +405,11 @@ namespace Examination
                     foreach (var m in typeof(NetworkPlayerManager).GetMethods())
                     {
                         if (m.Name != "TryGetPlayer") continue;
-                        var p = m.GetParameters();
-                        if (p.Length != 2) continue;
+                        var parameters = m.GetParameters();
+                        if (parameters.Length != 2) continue;
                         // This caches the first match found. Every later call reuses it without
                         // scanning again.
-                        try { if (p[0].ParameterType == typeof(byte)) { _tryGetPlayer = m; break; } } catch { }
+                        try { if (parameters[0].ParameterType == typeof(byte)) { _tryGetPlayer = m; break; } } catch { }
                     }
                 }
                 if (_tryGetPlayer == null) return false;
