@@ -30,13 +30,13 @@ namespace Examination
         private static PropertyInfo? _rigRefsProp;
         private static PropertyInfo? _rigManagerProp;
         private static PropertyInfo? _hasRigProp;
-        private static PropertyInfo? _usernameProp;  // PlayerId.Username (the online nickname)
+        private static PropertyInfo? _usernameProp;  // NetworkPlayer.Username (the online nickname)
         /// <summary>
-        /// The TOC, OST and medical queues all share _tocLock, because message handlers and the
+        /// The TOC, OST and medical queues all share _queueLock, because message handlers and the
         /// Poll methods may run on different threads.
         /// </summary>
         private static readonly List<string> _tocQueue = new List<string>();
-        private static readonly object _tocLock = new object();
+        private static readonly object _queueLock = new object();
         /// <summary>
         /// Entries are fields joined by \x02 and Poll joins whole entries with \x01, so the Apply
         /// methods turn either character inside a field into a space (see Field).
@@ -149,7 +149,7 @@ namespace Examination
                 if (_usernameProp == null) _usernameProp = args[1].GetType().GetProperty("Username");
                 var name = _usernameProp != null ? _usernameProp.GetValue(args[1]) : null;
                 // An empty nickname is treated as unknown, the same as null.
-                return (name as string) is string s && s.Length > 0 ? s : null;
+                return name is string s && s.Length > 0 ? s : null;
             }
             catch { return null; }
         }
@@ -185,7 +185,7 @@ namespace Examination
                     // search.
                     if (pid != null && pid.PlatformID == platformId && TryGetRig(kv.Key, out var rm) && rm != null)
                     {
-                        rig = rm!.gameObject; return true;
+                        rig = rm.gameObject; return true;
                     }
                 }
                 catch { }
@@ -211,7 +211,7 @@ namespace Examination
 
         public static string? PollToc()
         {
-            lock (_tocLock)
+            lock (_queueLock)
             {
                 if (_tocQueue.Count == 0) return null;
                 // Returns every pending line in one string separated by \x01, oldest first, and
@@ -224,7 +224,7 @@ namespace Examination
 
         public static void ApplyTocRemote(string senderId, string voiceName, string text)
         {
-            lock (_tocLock)
+            lock (_queueLock)
             {
                 while (_tocQueue.Count >= 16) _tocQueue.RemoveAt(0);
                 _tocQueue.Add(Field(senderId) + "\x02" + Field(voiceName) + "\x02" + Field(text));
@@ -247,13 +247,13 @@ namespace Examination
         public static string? PollOst()
         {
             // This has the same drain-and-join behaviour as PollToc, under the shared lock.
-            lock (_tocLock) { if (_ostQueue.Count == 0) return null; var joined = string.Join("\x01", _ostQueue); _ostQueue.Clear(); return joined; }
+            lock (_queueLock) { if (_ostQueue.Count == 0) return null; var joined = string.Join("\x01", _ostQueue); _ostQueue.Clear(); return joined; }
         }
 
         public static void ApplyOstRemote(string senderId, string name)
         {
             // The cap is also 16 here, dropping the oldest entry first.
-            lock (_tocLock) { while (_ostQueue.Count >= 16) _ostQueue.RemoveAt(0); _ostQueue.Add(Field(senderId) + "\x02" + Field(name)); }
+            lock (_queueLock) { while (_ostQueue.Count >= 16) _ostQueue.RemoveAt(0); _ostQueue.Add(Field(senderId) + "\x02" + Field(name)); }
         }
 
         // ----- Team MEDICAL relay: medical markers for players' rigs (per-player) -----
@@ -285,14 +285,14 @@ namespace Examination
         public static string? PollMedical()
         {
             // This has the same drain-and-join behaviour as PollToc, under the shared lock.
-            lock (_tocLock) { if (_medicalQueue.Count == 0) return null; var joined = string.Join("\x01", _medicalQueue); _medicalQueue.Clear(); return joined; }
+            lock (_queueLock) { if (_medicalQueue.Count == 0) return null; var joined = string.Join("\x01", _medicalQueue); _medicalQueue.Clear(); return joined; }
         }
 
         public static void ApplyMedicalRemote(string caregiverId, string targetId, string treatment, string region)
         {
             // The cap is also 16 here. Each entry is caregiver, target, treatment and region
             // joined by \x02.
-            lock (_tocLock) { while (_medicalQueue.Count >= 16) _medicalQueue.RemoveAt(0); _medicalQueue.Add(Field(caregiverId) + "\x02" + Field(targetId) + "\x02" + Field(treatment) + "\x02" + Field(region)); }
+            lock (_queueLock) { while (_medicalQueue.Count >= 16) _medicalQueue.RemoveAt(0); _medicalQueue.Add(Field(caregiverId) + "\x02" + Field(targetId) + "\x02" + Field(treatment) + "\x02" + Field(region)); }
         }
 
         // A separator sent inside a field would split it into further fields or entries.
@@ -309,8 +309,8 @@ namespace Examination
                 // Only when the current level is networked.
                 var sceneType = typeof(NetworkInfo).Assembly.GetType("LabFusion.Scene.NetworkSceneManager");
                 // A missing type or property counts as not networked and returns false.
-                var isNet = sceneType?.GetProperty("IsLevelNetworked", BindingFlags.Public | BindingFlags.Static);
-                if (isNet == null || !(bool)isNet.GetValue(null)) return false;
+                var isNetworkedProp = sceneType?.GetProperty("IsLevelNetworked", BindingFlags.Public | BindingFlags.Static);
+                if (isNetworkedProp == null || !(bool)isNetworkedProp.GetValue(null)) return false;
 
                 var asm = typeof(NetworkInfo).Assembly;
                 var spawnerType = asm.GetType("LabFusion.Marrow.Pool.LocalAssetSpawner");
@@ -368,8 +368,8 @@ namespace Examination
         {
             // Only public instance fields are matched. A property with the same name is not found
             // and is skipped.
-            var f = instance.GetType().GetField(name, BindingFlags.Public | BindingFlags.Instance);
-            if (f != null) f.SetValue(instance, value);
+            var field = instance.GetType().GetField(name, BindingFlags.Public | BindingFlags.Instance);
+            if (field != null) field.SetValue(instance, value);
         }
 
         private static int FactionOfInternal(GameObject rig)
@@ -405,25 +405,25 @@ namespace Examination
                     foreach (var m in typeof(NetworkPlayerManager).GetMethods())
                     {
                         if (m.Name != "TryGetPlayer") continue;
-                        var p = m.GetParameters();
-                        if (p.Length != 2) continue;
+                        var parameters = m.GetParameters();
+                        if (parameters.Length != 2) continue;
                         // This caches the first match found. Every later call reuses it without
                         // scanning again.
-                        try { if (p[0].ParameterType == typeof(byte)) { _tryGetPlayer = m; break; } } catch { }
+                        try { if (parameters[0].ParameterType == typeof(byte)) { _tryGetPlayer = m; break; } } catch { }
                     }
                 }
                 if (_tryGetPlayer == null) return false;
 
                 var args = new object[] { smallId, null! };
                 if (!(bool)_tryGetPlayer.Invoke(null, args) || args[1] == null) return false;
-                var playerId = args[1];
-                var pidType = playerId.GetType();
+                var player = args[1];
+                var playerType = player.GetType();
                 // HasRig and RigRefs are resolved together, once, from the first player's runtime
                 // type. If HasRig is missing, RigRefs is never looked up.
-                if (_hasRigProp == null) { _hasRigProp = pidType.GetProperty("HasRig"); _rigRefsProp = pidType.GetProperty("RigRefs"); }
+                if (_hasRigProp == null) { _hasRigProp = playerType.GetProperty("HasRig"); _rigRefsProp = playerType.GetProperty("RigRefs"); }
                 // When HasRig is absent, the check is skipped and RigRefs decides on its own.
-                if (_hasRigProp != null && !(bool)_hasRigProp.GetValue(playerId)) return false;
-                var refs = _rigRefsProp != null ? _rigRefsProp.GetValue(playerId) : null;
+                if (_hasRigProp != null && !(bool)_hasRigProp.GetValue(player)) return false;
+                var refs = _rigRefsProp != null ? _rigRefsProp.GetValue(player) : null;
                 if (refs == null) return false;
                 if (_rigManagerProp == null) _rigManagerProp = refs.GetType().GetProperty("RigManager");
                 var rm = _rigManagerProp != null ? _rigManagerProp.GetValue(refs) : null;
