@@ -409,27 +409,27 @@ public static class BootAudio
     {
         try
         {
-            var d = File.ReadAllBytes(path);
-            if (d.Length < 44 || d[0] != (byte)'R' || d[1] != (byte)'I' || d[2] != (byte)'F' || d[3] != (byte)'F' || d[8] != (byte)'W' || d[9] != (byte)'A' || d[10] != (byte)'V' || d[11] != (byte)'E')
+            var bytes = File.ReadAllBytes(path);
+            if (bytes.Length < 44 || bytes[0] != 'R' || bytes[1] != 'I' || bytes[2] != 'F' || bytes[3] != 'F' || bytes[8] != 'W' || bytes[9] != 'A' || bytes[10] != 'V' || bytes[11] != 'E')
             {
                 Main.Instance?.LoggerInstance.Warning($"Examination: {name}.wav is not a RIFF WAV file.");
                 return null;
             }
             int channels = 1, sampleRate = 44100, bits = 16;
             int dataOff = -1, dataLen = 0;
-            int fmt = 12;
+            int chunkOff = 12;
             // Walks the RIFF chunks from byte 12 until 'data'; a 'fmt ' chunk seen first sets the
             // format, otherwise the 44100 Hz, 16-bit mono defaults stay.
-            while (fmt + 8 <= d.Length)
+            while (chunkOff + 8 <= bytes.Length)
             {
-                var id = new string(new[] { (char)d[fmt], (char)d[fmt + 1], (char)d[fmt + 2], (char)d[fmt + 3] });
-                int sz = d[fmt + 4] | (d[fmt + 5] << 8) | (d[fmt + 6] << 16) | (d[fmt + 7] << 24);
-                if (id == "fmt " && sz >= 16)
+                var id = new string(new[] { (char)bytes[chunkOff], (char)bytes[chunkOff + 1], (char)bytes[chunkOff + 2], (char)bytes[chunkOff + 3] });
+                int chunkSize = bytes[chunkOff + 4] | (bytes[chunkOff + 5] << 8) | (bytes[chunkOff + 6] << 16) | (bytes[chunkOff + 7] << 24);
+                if (id == "fmt " && chunkSize >= 16)
                 {
-                    int audioFormat = d[fmt + 8] | (d[fmt + 9] << 8);
-                    channels = d[fmt + 10] | (d[fmt + 11] << 8);
-                    sampleRate = d[fmt + 12] | (d[fmt + 13] << 8) | (d[fmt + 14] << 16) | (d[fmt + 15] << 24);
-                    bits = d[fmt + 22] | (d[fmt + 23] << 8);
+                    int audioFormat = bytes[chunkOff + 8] | (bytes[chunkOff + 9] << 8);
+                    channels = bytes[chunkOff + 10] | (bytes[chunkOff + 11] << 8);
+                    sampleRate = bytes[chunkOff + 12] | (bytes[chunkOff + 13] << 8) | (bytes[chunkOff + 14] << 16) | (bytes[chunkOff + 15] << 24);
+                    bits = bytes[chunkOff + 22] | (bytes[chunkOff + 23] << 8);
                     // The extensible header (65534) is accepted on its bit depth alone; its
                     // subformat is not checked.
                     if (audioFormat != 1 && audioFormat != 65534) // 1 = PCM, 65534 = extensible wrapper
@@ -438,35 +438,35 @@ public static class BootAudio
                         return null;
                     }
                 }
-                else if (id == "data") { dataOff = fmt + 8; dataLen = sz; break; }
+                else if (id == "data") { dataOff = chunkOff + 8; dataLen = chunkSize; break; }
                 // Chunks are padded to an even length, so an odd size skips one extra pad byte; a
                 // 3-byte chunk advances 8+3+1 = 12 bytes.
-                fmt += 8 + sz + (sz & 1);
+                chunkOff += 8 + chunkSize + (chunkSize & 1);
             }
             if (dataOff < 0 || dataLen <= 0 || channels < 1 || channels > 2 || (bits != 8 && bits != 16 && bits != 24 && bits != 32))
             {
                 Main.Instance?.LoggerInstance.Warning($"Examination: {name}.wav must be 8/16/24/32-bit PCM mono or stereo.");
                 return null;
             }
-            int bps = bits / 8;
-            // The 'sampleBytes' value counts samples across all channels, not bytes: 4000 data
-            // bytes at 16-bit stereo gives 2000 interleaved samples and 1000 frames per channel.
-            int sampleBytes = dataLen / bps;
-            int samplesPerChannel = sampleBytes / channels;
+            int bytesPerSample = bits / 8;
+            // sampleCount counts samples across all channels: 4000 data bytes at 16-bit stereo
+            // gives 2000 interleaved samples and 1000 frames per channel.
+            int sampleCount = dataLen / bytesPerSample;
+            int samplesPerChannel = sampleCount / channels;
             if (samplesPerChannel <= 0) return null;
-            // The loop reads bps bytes per sample from dataOff without checking d.Length, so a
-            // data chunk size larger than the file throws; the catch below turns that into a null
-            // clip.
-            var samples = new float[sampleBytes];
-            for (int i = 0; i < sampleBytes; i++)
+            // The loop reads bytesPerSample bytes per sample from dataOff without checking
+            // bytes.Length, so a data chunk size larger than the file throws; the catch below turns
+            // that into a null clip.
+            var samples = new float[sampleCount];
+            for (int i = 0; i < sampleCount; i++)
             {
-                int o = dataOff + i * bps;
+                int offset = dataOff + i * bytesPerSample;
                 // 8-bit PCM is unsigned with silence at 128, so it is recentred before scaling
                 // into roughly -1..1.
-                if (bits == 8) { samples[i] = (d[o] - 128) / 128.0f; }
-                else if (bits == 16) { short s = (short)(d[o] | (d[o + 1] << 8)); samples[i] = s / 32768.0f; }
-                else if (bits == 24) { int s = d[o] | (d[o + 1] << 8) | (d[o + 2] << 16); if ((s & 0x800000) != 0) s |= unchecked((int)0xFF000000); samples[i] = s / 8388608.0f; }
-                else { int s = d[o] | (d[o + 1] << 8) | (d[o + 2] << 16) | (d[o + 3] << 24); samples[i] = s / 2147483648.0f; }
+                if (bits == 8) { samples[i] = (bytes[offset] - 128) / 128.0f; }
+                else if (bits == 16) { short s = (short)(bytes[offset] | (bytes[offset + 1] << 8)); samples[i] = s / 32768.0f; }
+                else if (bits == 24) { int s = bytes[offset] | (bytes[offset + 1] << 8) | (bytes[offset + 2] << 16); if ((s & 0x800000) != 0) s |= unchecked((int)0xFF000000); samples[i] = s / 8388608.0f; }
+                else { int s = bytes[offset] | (bytes[offset + 1] << 8) | (bytes[offset + 2] << 16) | (bytes[offset + 3] << 24); samples[i] = s / 2147483648.0f; }
             }
             // The clip is sized in frames per channel while SetData takes the interleaved array,
             // so both counts must come from the same dataLen.
