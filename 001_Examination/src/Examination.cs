@@ -161,16 +161,16 @@ public static class BootAudio
         string urgentKey = "!u!" + name; // can't occur as a plain cached filename
         // A cached urgent clip wins even when urgentIntent is false, so once loaded it replaces
         // the normal line for that name until a reset.
-        if (Clips.TryGetValue(urgentKey, out var uc))
+        if (Clips.TryGetValue(urgentKey, out var urgentClip))
         {
-            if (uc != null) { urgent = true; return uc; }
+            if (urgentClip != null) { urgent = true; return urgentClip; }
             // A null entry means the clip object was destroyed (for example by Reset), so the
             // entry is dropped and the file is loaded again below.
             Clips.Remove(urgentKey); // clip was destroyed by a reset: re-load
         }
-        if (!urgentIntent && Clips.TryGetValue(name, out var c))
+        if (!urgentIntent && Clips.TryGetValue(name, out var normalClip))
         {
-            if (c != null) return c;
+            if (normalClip != null) return normalClip;
             Clips.Remove(name);
         }
         var urgentFile = FindFile("urgent" + name);
@@ -560,16 +560,16 @@ public static class ClassApplier
     {
         try
         {
-            var pool = go.GetComponentInParent<Poolee>();
-            if (pool == null) pool = go.GetComponentInChildren<Poolee>(true);
+            var poolee = go.GetComponentInParent<Poolee>();
+            if (poolee == null) poolee = go.GetComponentInChildren<Poolee>(true);
             var marrow = go.GetComponentInParent<MarrowEntity>();
             if (marrow == null) marrow = go.GetComponentInChildren<MarrowEntity>(true);
             // An object with no Poolee is left in place; the despawn effect plays only when a
             // MarrowEntity is found.
-            if (pool != null)
+            if (poolee != null)
             {
                 if (marrow != null) SpawnEffects.CallDespawnEffect(marrow);
-                pool.Despawn();
+                poolee.Despawn();
             }
         }
         catch (Exception ex)
@@ -594,15 +594,15 @@ public static class ClassApplier
             // cleared.
             try { go = host.GetHostGameObject(); } catch { continue; }
             if (go == null) continue;
-            var pool = go.GetComponentInParent<Poolee>();
-            if (pool == null) pool = go.GetComponentInChildren<Poolee>(true);
+            var poolee = go.GetComponentInParent<Poolee>();
+            if (poolee == null) poolee = go.GetComponentInChildren<Poolee>(true);
             var marrow = go.GetComponentInParent<MarrowEntity>();
             if (marrow == null) marrow = go.GetComponentInChildren<MarrowEntity>(true);
-            if (pool == null) continue;
+            if (poolee == null) continue;
             try
             {
                 if (marrow != null) SpawnEffects.CallDespawnEffect(marrow);
-                pool.Despawn();
+                poolee.Despawn();
             }
             catch (Exception ex)
             {
