@@ -18,7 +18,7 @@ namespace Examination;
 public static class BootAudio
 {
     static bool _scanned;
-    static UnityEngine.AudioSource _rapidSource;
+    static AudioSource _rapidSource;
     private static readonly Dictionary<string, AudioClip> Clips = new();
 
     public static void Reset()
@@ -581,7 +581,7 @@ public static class ClassApplier
     static void ClearHolsters()
     {
         // Despawn whatever sits in the rig's inventory slots; each despawn is guarded.
-        Il2CppSLZ.Marrow.RigManager rm = LocalPlayer.RigManager;
+        RigManager rm = LocalPlayer.RigManager;
         if (rm == null) return;
         var slots = rm.GetComponentsInChildren<InventorySlotReceiver>(true);
         for (int i = 0; i < slots.Length; i++)
@@ -648,7 +648,7 @@ public static class ClassApplier
         Quaternion rot = Quaternion.LookRotation(fwd, Vector3.up);
 
         int gen = _generation;
-        Action<UnityEngine.GameObject> track = go =>
+        Action<GameObject> track = go =>
         {
             // A class change mid-spawn bumps _generation: despawn the orphan instead of tracking it.
             if (gen != _generation || go == null) { if (go != null) DespawnObject(go); return; }
@@ -675,7 +675,7 @@ public static class ClassApplier
             }
             else
             {
-                throw new System.MissingMethodException("AssetSpawner.Spawn");
+                throw new MissingMethodException("AssetSpawner.Spawn");
             }
         }
         catch (Exception ex)
