@@ -114,9 +114,9 @@ public static class Nvg
         float yFov = _cam != null ? _cam.fieldOfView * Mathf.Deg2Rad : 100f * Mathf.Deg2Rad;
         // 0.8 is twice the 0.32m distance plus overscan; e.g. 100 degrees gives 0.8*tan(50)≈0.95m
         // tall and ≈1.29m wide at aspect 1.35.
-        float h2 = 0.79999995f * Mathf.Tan(yFov * 0.5f);
+        float height = 0.79999995f * Mathf.Tan(yFov * 0.5f);
         float aspect = _cam != null ? Mathf.Max(_cam.aspect, 1.2f) : 1.35f;
-        _visor.transform.localScale = new Vector3(h2 * aspect, h2, 1f);
+        _visor.transform.localScale = new Vector3(height * aspect, height, 1f);
 
         // Grain jump: a new random UV offset, tiled GrainTile times, 20 times a second.
         if (_grainMesh != null && Time.unscaledTime >= _nextGrain)
@@ -160,8 +160,8 @@ public static class Nvg
         if (_tintMat != null)
         {
             // The pulse swings alpha ±12%, e.g. 0.13 base ranges 0.114 to 0.146.
-            float ta = _tintBase.a * pulse * dim;
-            if (Mathf.Abs(_tintMat.color.a - ta) > 0.004f) { var tc = _tintMat.color; tc.a = ta; _tintMat.color = tc; }
+            float tintA = _tintBase.a * pulse * dim;
+            if (Mathf.Abs(_tintMat.color.a - tintA) > 0.004f) { var tc = _tintMat.color; tc.a = tintA; _tintMat.color = tc; }
         }
 
         // Sweeping light band: its own quad, travelling -0.45..+0.45.
@@ -198,13 +198,13 @@ public static class Nvg
         vigR.shadowCastingMode = ShadowCastingMode.Off;
         vigR.receiveShadows = false;
         vigF.mesh = UnitQuad();
-        var m = new Material(sh); m.hideFlags = HideFlags.HideAndDontSave;
+        var vigMat = new Material(sh); vigMat.hideFlags = HideFlags.HideAndDontSave;
         // Render queues order the layers: vignette 3989 first, tint, scanlines and band 3990,
         // grain 3991 last on top.
-        m.renderQueue = 3989;
-        m.mainTexture = VignetteTexture(128);
-        m.color = Color.white;
-        vigR.material = m;
+        vigMat.renderQueue = 3989;
+        vigMat.mainTexture = VignetteTexture(128);
+        vigMat.color = Color.white;
+        vigR.material = vigMat;
 
         var tintGO = new GameObject("Tint");
         tintGO.hideFlags = HideFlags.HideAndDontSave;
@@ -242,11 +242,11 @@ public static class Nvg
             new Vector2(0f, 240f), new Vector2(240f, 240f),
         };
         scanF.mesh = scanMesh;
-        var smat = new Material(sh); smat.hideFlags = HideFlags.HideAndDontSave;
-        smat.renderQueue = 3990;
-        smat.mainTexture = ScanlineTexture(8);
-        smat.color = new Color(1f, 1f, 1f, 0.55f);
-        scanR.material = smat;
+        var scanMat = new Material(sh); scanMat.hideFlags = HideFlags.HideAndDontSave;
+        scanMat.renderQueue = 3990;
+        scanMat.mainTexture = ScanlineTexture(8);
+        scanMat.color = new Color(1f, 1f, 1f, 0.55f);
+        scanR.material = scanMat;
 
         // Fine flickering noise over the tint: greyscale, its alpha is set per frame in Tick.
         var grainGO = new GameObject("Grain");
@@ -352,14 +352,14 @@ public static class Nvg
         tex.wrapMode = TextureWrapMode.Clamp;
         tex.filterMode = FilterMode.Bilinear;
         var pix = new Color32[size * size];
-        float c = size * 0.5f;
+        float centre = size * 0.5f;
         for (int y = 0; y < size; y++)
         {
             for (int x = 0; x < size; x++)
             {
                 // Pixel centres mapped to -1..1, so dist is 1 at the edge midpoints and about 1.41
                 // at the corners.
-                float nx = (x + 0.5f - c) / c, ny = (y + 0.5f - c) / c;
+                float nx = (x + 0.5f - centre) / centre, ny = (y + 0.5f - centre) / centre;
                 float dist = Mathf.Sqrt(nx * nx + ny * ny);
                 // Clear in the middle; darkening begins at 0.52 of the radius and
                 // eases up to 85% black towards the corners.
@@ -419,17 +419,17 @@ public static class Nvg
         _resolved = true;
         try
         {
-            var ht = typeof(MelonMod).Assembly.GetType("MelonLoader.MelonHandler");
-            var mods = ht?.GetProperty("Mods", BindingFlags.Public | BindingFlags.Static)?.GetValue(null) as System.Collections.IEnumerable;
+            var handlerType = typeof(MelonMod).Assembly.GetType("MelonLoader.MelonHandler");
+            var mods = handlerType?.GetProperty("Mods", BindingFlags.Public | BindingFlags.Static)?.GetValue(null) as System.Collections.IEnumerable;
             if (mods == null) return false;
-            foreach (var m in mods)
+            foreach (var mod in mods)
             {
-                if (m == null) continue;
-                var mt = m.GetType();
-                if (mt.FullName != "NicebudArmMod.FullbrightToggle") continue;
-                _enable = mt.GetMethod("EnableFullbright", BindingFlags.Instance | BindingFlags.NonPublic);
-                _disable = mt.GetMethod("DisableFullbright", BindingFlags.Instance | BindingFlags.NonPublic);
-                _fullbright = m;
+                if (mod == null) continue;
+                var modType = mod.GetType();
+                if (modType.FullName != "NicebudArmMod.FullbrightToggle") continue;
+                _enable = modType.GetMethod("EnableFullbright", BindingFlags.Instance | BindingFlags.NonPublic);
+                _disable = modType.GetMethod("DisableFullbright", BindingFlags.Instance | BindingFlags.NonPublic);
+                _fullbright = mod;
                 // Success needs both methods; if only one is found, that one is still kept and may
                 // be invoked by SetEnabled.
                 return _enable != null && _disable != null;
