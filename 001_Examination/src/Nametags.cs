@@ -1,4 +1,3 @@
-using MelonLoader;
 using UnityEngine;
 
 namespace Examination
@@ -126,7 +125,7 @@ namespace Examination
             }
             catch (System.Exception e)
             {
-                (Main.Instance as MelonBase)?.LoggerInstance.Warning("Examination: nametag scan failed: " + e.Message);
+                Main.Instance?.LoggerInstance.Warning("Examination: nametag scan failed: " + e.Message);
             }
         }
 
@@ -191,8 +190,8 @@ namespace Examination
             // x now holds the full width plus one trailing gap. For "[AB]", 4 × 0.064 = 0.256,
             // minus 0.009 gives a width of 0.247, and every vertex then shifts left by 0.1235 to
             // centre the text.
-            float minX = x - 0.009f;
-            for (int i = 0; i < verts.Length; i++) { Vector3 pv = verts[i]; pv.x -= minX * 0.5f; verts[i] = pv; }
+            float width = x - 0.009f;
+            for (int i = 0; i < verts.Length; i++) { Vector3 pv = verts[i]; pv.x -= width * 0.5f; verts[i] = pv; }
             var mesh = new Mesh();
             mesh.hideFlags = HideFlags.HideAndDontSave;
             mesh.vertices = verts; mesh.uv = uvs; mesh.triangles = tris; mesh.colors = cols;
