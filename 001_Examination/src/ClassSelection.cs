@@ -122,11 +122,11 @@ namespace Examination
             team.CreateFunction("Join MENLONIAN FORCES", Menlo, Teams.JoinMenlo);
             team.CreateFunction("Leave Team", Sub, Teams.Leave);
 
-            var assignRas = team.CreateFunction("Assign Nearest NPC: RASONIA", Rasonia, Teams.AssignGrabbedRasonia);
+            var assignRas = team.CreateFunction("Assign Nearest NPC: RASONIA", Rasonia, Teams.AssignNearestRasonia);
             assignRas.SetTooltip("Assigns the NPC nearest to you. The name is remembered.");
-            var assignMen = team.CreateFunction("Assign Nearest NPC: MENLO", Menlo, Teams.AssignGrabbedMenlo);
+            var assignMen = team.CreateFunction("Assign Nearest NPC: MENLO", Menlo, Teams.AssignNearestMenlo);
             assignMen.SetTooltip("Assigns the NPC nearest to you. The name is remembered.");
-            team.CreateFunction("Clear Nearest NPC", Sub, Teams.ClearGrabbed);
+            team.CreateFunction("Clear Nearest NPC", Sub, Teams.ClearNearest);
 
             var classRole = team.CreatePage("Assign NPC Class", Sub, 8);
             // This list ignores the player's team, so NPCs can be given classes from either

@@ -191,7 +191,7 @@ namespace Examination
             Main.Instance?.LoggerInstance.Msg("Examination: assigned class " + classId + " to " + npc.name + ".");
         }
 
-        public static void AssignGrabbed(Faction faction)
+        public static void AssignNearest(Faction faction)
         {
             var npc = NearestNpc();
             if (npc == null) { Main.Instance?.LoggerInstance.Warning("Examination: no NPC nearby to assign."); return; }
@@ -205,9 +205,9 @@ namespace Examination
             Main.Instance?.LoggerInstance.Msg("Examination: assigned " + name + " (nearest npc) -> " + Name(faction) + ".");
         }
 
-        public static void AssignGrabbedRasonia() => AssignGrabbed(Faction.Rasonia);
-        public static void AssignGrabbedMenlo() => AssignGrabbed(Faction.Menlo);
-        public static void ClearGrabbed() => AssignGrabbed(Faction.None);
+        public static void AssignNearestRasonia() => AssignNearest(Faction.Rasonia);
+        public static void AssignNearestMenlo() => AssignNearest(Faction.Menlo);
+        public static void ClearNearest() => AssignNearest(Faction.None);
 
         /// Offline NPCs: objects carrying an AIBrain, those in NPC_Tracker's
         /// spawned list, and rigs other than the local player's. The result
