@@ -148,10 +148,10 @@ namespace Examination
             if (go == null) return Faction.None;
             Faction assigned = OfNpc(go.name);
             if (assigned != Faction.None) return assigned;
-            int network = FusionSync.FactionOf(go);
+            int networkFaction = FusionSync.FactionOf(go);
             // Fusion values 1 and 2 are cast straight to the enum, relying on Rasonia being 1 and
             // Menlo 2 in declaration order; anything else maps to None.
-            return (network >= 1 && network <= 2) ? (Faction)network : Faction.None;
+            return (networkFaction >= 1 && networkFaction <= 2) ? (Faction)networkFaction : Faction.None;
         }
 
         public static string NpcClassOf(string npcName)
@@ -177,14 +177,14 @@ namespace Examination
             var def = Data.Classes.Find(c => c.Id == classId);
             if (def == null) { Main.Instance?.LoggerInstance.Warning("Examination: unknown class id " + classId + "."); return; }
             var npcTeam = OfNpc(npc.name);
-            // A class is treated as Rasonia-ruled only when its faction string is exactly
+            // A class is treated as a Rasonia class only when its faction string is exactly
             // "RASONIA"; every other class counts as the Menlo side.
-            bool doorRuled = def.Faction == "RASONIA";
+            bool rasoniaClass = def.Faction == "RASONIA";
             // Only the NPC's own registry entry is checked here, not the Fusion fallback, so an
             // NPC with no registry entry accepts any class.
-            if (npcTeam == Faction.Rasonia && !doorRuled)
+            if (npcTeam == Faction.Rasonia && !rasoniaClass)
             { Main.Instance?.LoggerInstance.Warning("Examination: " + def.Faction + " classes are locked - that NPC is RASONIA."); return; }
-            if (npcTeam == Faction.Menlo && doorRuled)
+            if (npcTeam == Faction.Menlo && rasoniaClass)
             { Main.Instance?.LoggerInstance.Warning("Examination: " + def.Faction + " classes are locked - that NPC is MENLO."); return; }
             NpcClasses[npc.name] = classId;
             Save();
