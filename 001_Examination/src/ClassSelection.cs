@@ -128,7 +128,7 @@ namespace Examination
             assignMen.SetTooltip("Assigns the NPC nearest to you. The name is remembered.");
             team.CreateFunction("Clear Nearest NPC", Sub, Teams.ClearNearest);
 
-            var classRole = team.CreatePage("Assign NPC Class", Sub, 8);
+            var npcClassPage = team.CreatePage("Assign NPC Class", Sub, 8);
             // This list ignores the player's team, so NPCs can be given classes from either
             // faction.
             for (int i = 0; i < Data.Classes.Count; i++)
@@ -140,7 +140,7 @@ namespace Examination
                 // Any faction other than exactly "RASONIA" is coloured green, including misspelled
                 // values.
                 var col = c.Faction == "RASONIA" ? Rasonia : Menlo;
-                var fn = classRole.CreateFunction(c.Name, col, () => Teams.AssignNearestClass(id));
+                var fn = npcClassPage.CreateFunction(c.Name, col, () => Teams.AssignNearestClass(id));
                 fn.SetTooltip(string.IsNullOrEmpty(c.Tag)
                     ? "Assigns this class to the nearest NPC (no nametag yet)."
                     : $"Assigns this class to the nearest NPC; their nametag shows [{c.Tag}].");
@@ -214,12 +214,12 @@ namespace Examination
         {
             // Each present field adds a line that starts with a newline, so the extra lines always
             // sit below the description.
-            string t = string.Empty;
-            if (!string.IsNullOrEmpty(cls.Primary)) t += $"\nPRIMARY ({cls.PrimaryHolster}): {cls.Primary}";
-            if (!string.IsNullOrEmpty(cls.Secondary)) t += $"\nSECONDARY (front): {cls.Secondary}";
-            if (!string.IsNullOrEmpty(cls.Avatar)) t += $"\nAVATAR: {cls.Avatar}";
+            string details = string.Empty;
+            if (!string.IsNullOrEmpty(cls.Primary)) details += $"\nPRIMARY ({cls.PrimaryHolster}): {cls.Primary}";
+            if (!string.IsNullOrEmpty(cls.Secondary)) details += $"\nSECONDARY (front): {cls.Secondary}";
+            if (!string.IsNullOrEmpty(cls.Avatar)) details += $"\nAVATAR: {cls.Avatar}";
             // An empty Description falls back to the class name, so the tooltip is never empty.
-            return (string.IsNullOrEmpty(cls.Description) ? cls.Name : cls.Description) + t;
+            return (string.IsNullOrEmpty(cls.Description) ? cls.Name : cls.Description) + details;
         }
     }
 }
