@@ -65,10 +65,10 @@ namespace Examination
             ScanOnce();
 
             // Then the pallet index.
-            var bc = PalletIndex.FindAvatarBarcode(match);
-            if (bc != null)
+            var barcode = PalletIndex.FindAvatarBarcode(match);
+            if (barcode != null)
             {
-                var crate = TryGetAvatar(bc);
+                var crate = TryGetAvatar(barcode);
                 // A null match would throw here because the dictionary rejects null keys; only the
                 // first lookup maps null to the empty string.
                 if (crate != null) { _avatarCache[match] = crate; return crate; }
@@ -76,10 +76,10 @@ namespace Examination
 
             // Re-walk the index once before the title sweep.
             PalletIndex.Scan();
-            bc = PalletIndex.FindAvatarBarcode(match);
-            if (bc != null)
+            barcode = PalletIndex.FindAvatarBarcode(match);
+            if (barcode != null)
             {
-                var crate = TryGetAvatar(bc);
+                var crate = TryGetAvatar(barcode);
                 if (crate != null) { _avatarCache[match] = crate; return crate; }
             }
 
@@ -99,18 +99,18 @@ namespace Examination
             ScanOnce();
 
             // Same lookup order as FindAvatar, but without the index result in the warning.
-            var bc = PalletIndex.FindSpawnableBarcode(match);
-            if (bc != null)
+            var barcode = PalletIndex.FindSpawnableBarcode(match);
+            if (barcode != null)
             {
-                var crate = TryGetSpawnable(bc);
+                var crate = TryGetSpawnable(barcode);
                 if (crate != null) { _spawnCache[match] = crate; return crate; }
             }
 
             PalletIndex.Scan();
-            bc = PalletIndex.FindSpawnableBarcode(match);
-            if (bc != null)
+            barcode = PalletIndex.FindSpawnableBarcode(match);
+            if (barcode != null)
             {
-                var crate = TryGetSpawnable(bc);
+                var crate = TryGetSpawnable(barcode);
                 if (crate != null) { _spawnCache[match] = crate; return crate; }
             }
 
