@@ -184,8 +184,7 @@ namespace Examination
             if (_hotLoadTried) return;
             try
             {
-                var warehouse = AssetWarehouse.Instance;
-                if (warehouse == null || HelperMethods.IsLoading())
+                if (AssetWarehouse.Instance == null || HelperMethods.IsLoading())
                     return;
 
                 Ensure();
@@ -223,7 +222,7 @@ namespace Examination
         private static string Title(Crate crate)
         {
             // Unreadable titles become empty strings, which are skipped by the substring sweep.
-            try { return ((Scannable)crate).Title ?? string.Empty; }
+            try { return crate.Title ?? string.Empty; }
             catch { return string.Empty; }
         }
     }
