@@ -60,15 +60,15 @@ public static class PalletIndex
         // A null input comes back as an empty string, an empty input as itself.
         if (string.IsNullOrEmpty(text)) return text ?? string.Empty;
         var s = text;
-        int a;
-        while ((a = s.IndexOf('<')) >= 0)
+        int open;
+        while ((open = s.IndexOf('<')) >= 0)
         {
-            int b = s.IndexOf('>', a + 1);
+            int close = s.IndexOf('>', open + 1);
             // An unclosed '<' ends stripping; the rest of the text is kept as is.
-            if (b < 0) break;
-            // Removes from '<' through '>' inclusive, e.g. "a<b>c" with a=1, b=3 removes 3
+            if (close < 0) break;
+            // Removes from '<' through '>' inclusive, e.g. "a<b>c" with open=1, close=3 removes 3
             // characters and leaves "ac".
-            s = s.Remove(a, b - a + 1);
+            s = s.Remove(open, close - open + 1);
         }
         return s.Trim();
     }
@@ -205,12 +205,12 @@ public static class PalletIndex
     private static string FindIn(Dictionary<string, string> map, string match)
     {
         if (string.IsNullOrEmpty(match)) return null;
-        var tail = Plain(match);
+        var needle = Plain(match);
 
         // Exact title hit first, as given and then with tags stripped.
         if (map.TryGetValue(match, out var barcode)) return barcode;
         // Second lookup only adds something when the input carried tags.
-        if (!string.IsNullOrEmpty(tail) && map.TryGetValue(tail, out barcode)) return barcode;
+        if (!string.IsNullOrEmpty(needle) && map.TryGetValue(needle, out barcode)) return barcode;
 
         // Then containment, skipping accessories such as mags, cartridges and tracers.
         foreach (var kv in map)
@@ -219,7 +219,7 @@ public static class PalletIndex
             if (string.IsNullOrEmpty(title)) continue;
             // Tests both the stripped and the raw input, so a match with tags still finds a plain
             // title.
-            if (!title.Contains(tail, StringComparison.OrdinalIgnoreCase) &&
+            if (!title.Contains(needle, StringComparison.OrdinalIgnoreCase) &&
                 !title.Contains(match, StringComparison.OrdinalIgnoreCase)) continue;
             // The accessory filter applies only to containment hits; an exact title match is
             // returned even for an accessory.
