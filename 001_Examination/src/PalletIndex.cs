@@ -132,20 +132,20 @@ public static class PalletIndex
             foreach (var obj in objects.EnumerateObject())
             {
                 string barcode = null, title = null;
-                if (obj.Value.TryGetProperty("barcode", out var bc)) barcode = bc.GetString();
-                if (obj.Value.TryGetProperty("title", out var ti)) title = ti.GetString();
+                if (obj.Value.TryGetProperty("barcode", out var barcodeValue)) barcode = barcodeValue.GetString();
+                if (obj.Value.TryGetProperty("title", out var titleValue)) title = titleValue.GetString();
                 // Title and barcode are packed into one string split on the first newline later; a
                 // title containing a newline would be cut at that point.
                 if (!string.IsNullOrEmpty(barcode)) titles[obj.Name] = (title ?? string.Empty) + "\n" + barcode;
 
-                if (!obj.Value.TryGetProperty("crates", out var cr) || cr.ValueKind != JsonValueKind.Array) continue;
-                foreach (var c in cr.EnumerateArray())
+                if (!obj.Value.TryGetProperty("crates", out var crateArray) || crateArray.ValueKind != JsonValueKind.Array) continue;
+                foreach (var crate in crateArray.EnumerateArray())
                 {
-                    string r = null, type = null;
-                    if (c.TryGetProperty("ref", out var rv)) r = rv.GetString();
-                    if (c.TryGetProperty("type", out var tv)) type = tv.GetString();
+                    string crateRef = null, type = null;
+                    if (crate.TryGetProperty("ref", out var refValue)) crateRef = refValue.GetString();
+                    if (crate.TryGetProperty("type", out var typeValue)) type = typeValue.GetString();
                     // Crates missing either a ref or a type are dropped.
-                    if (!string.IsNullOrEmpty(r) && !string.IsNullOrEmpty(type)) crates.Add((r, type));
+                    if (!string.IsNullOrEmpty(crateRef) && !string.IsNullOrEmpty(type)) crates.Add((crateRef, type));
                 }
             }
 
@@ -153,11 +153,11 @@ public static class PalletIndex
             for (int i = 0; i < crates.Count; i++)
             {
                 // A crate whose ref names no object with a barcode is skipped.
-                if (!titles.TryGetValue(crates[i].Ref, out var rec)) continue;
-                int nl = rec.IndexOf('\n');
+                if (!titles.TryGetValue(crates[i].Ref, out var titleAndBarcode)) continue;
+                int nl = titleAndBarcode.IndexOf('\n');
                 if (nl < 0) continue;
-                var title = rec.Substring(0, nl);
-                var barcode = rec.Substring(nl + 1);
+                var title = titleAndBarcode.Substring(0, nl);
+                var barcode = titleAndBarcode.Substring(nl + 1);
                 if (string.IsNullOrEmpty(barcode)) continue;
 
                 // Only these two exact type strings are indexed; any other crate type is ignored.
