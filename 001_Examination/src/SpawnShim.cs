@@ -22,20 +22,20 @@ namespace Examination
                 MethodInfo[] methods = typeof(HelperMethods).GetMethods();
                 for (int i = 0; i < methods.Length; i++)
                 {
-                    MethodInfo m = methods[i];
-                    if (m.Name != "SpawnCrate") continue;
-                    ParameterInfo[] ps = m.GetParameters();
+                    MethodInfo method = methods[i];
+                    if (method.Name != "SpawnCrate") continue;
+                    ParameterInfo[] parameters = method.GetParameters();
                     // Only 7-parameter overloads are tried; within them, the first whose parameter
                     // 0 is a string and parameter 2 a Quaternion is invoked, and the loop stops
                     // there.
-                    if (ps.Length == 7)
+                    if (parameters.Length == 7)
                     {
                         try
                         {
-                            if (ps[0].ParameterType == typeof(string)
-                                && ps[2].ParameterType == typeof(Quaternion))
+                            if (parameters[0].ParameterType == typeof(string)
+                                && parameters[2].ParameterType == typeof(Quaternion))
                             {
-                                m.Invoke(null, new object[] { barcode, position, rotation, scale,
+                                method.Invoke(null, new object[] { barcode, position, rotation, scale,
                                     ignoreCollision, callback, postCallback });
                                 return;
                             }
