@@ -14,8 +14,8 @@ namespace Examination
         /// signal.
         /// </summary>
         public static void SpawnCrate(string barcode, Vector3 position, Quaternion rotation,
-            Vector3 scale, bool ignoreCollision, Action<GameObject> callback,
-            Action<GameObject> postCallback)
+            Vector3 scale, bool ignorePolicy, Action<GameObject> spawnAction,
+            Action<GameObject> despawnAction)
         {
             try
             {
@@ -36,7 +36,7 @@ namespace Examination
                                 && parameters[2].ParameterType == typeof(Quaternion))
                             {
                                 method.Invoke(null, new object[] { barcode, position, rotation, scale,
-                                    ignoreCollision, callback, postCallback });
+                                    ignorePolicy, spawnAction, despawnAction });
                                 return;
                             }
                         }
