@@ -60,15 +60,15 @@ public static class PalletIndex
         // A null input comes back as an empty string, an empty input as itself.
         if (string.IsNullOrEmpty(text)) return text ?? string.Empty;
         var s = text;
-        int a;
-        while ((a = s.IndexOf('<')) >= 0)
+        int open;
+        while ((open = s.IndexOf('<')) >= 0)
         {
-            int b = s.IndexOf('>', a + 1);
+            int close = s.IndexOf('>', open + 1);
             // An unclosed '<' ends stripping; the rest of the text is kept as is.
-            if (b < 0) break;
-            // Removes from '<' through '>' inclusive, e.g. "a<b>c" with a=1, b=3 removes 3
+            if (close < 0) break;
+            // Removes from '<' through '>' inclusive, e.g. "a<b>c" with open=1, close=3 removes 3
             // characters and leaves "ac".
-            s = s.Remove(a, b - a + 1);
+            s = s.Remove(open, close - open + 1);
         }
         return s.Trim();
     }
@@ -132,20 +132,20 @@ public static class PalletIndex
             foreach (var obj in objects.EnumerateObject())
             {
                 string barcode = null, title = null;
-                if (obj.Value.TryGetProperty("barcode", out var bc)) barcode = bc.GetString();
-                if (obj.Value.TryGetProperty("title", out var ti)) title = ti.GetString();
+                if (obj.Value.TryGetProperty("barcode", out var barcodeValue)) barcode = barcodeValue.GetString();
+                if (obj.Value.TryGetProperty("title", out var titleValue)) title = titleValue.GetString();
                 // Title and barcode are packed into one string split on the first newline later; a
                 // title containing a newline would be cut at that point.
                 if (!string.IsNullOrEmpty(barcode)) titles[obj.Name] = (title ?? string.Empty) + "\n" + barcode;
 
-                if (!obj.Value.TryGetProperty("crates", out var cr) || cr.ValueKind != JsonValueKind.Array) continue;
-                foreach (var c in cr.EnumerateArray())
+                if (!obj.Value.TryGetProperty("crates", out var crateArray) || crateArray.ValueKind != JsonValueKind.Array) continue;
+                foreach (var crate in crateArray.EnumerateArray())
                 {
-                    string r = null, type = null;
-                    if (c.TryGetProperty("ref", out var rv)) r = rv.GetString();
-                    if (c.TryGetProperty("type", out var tv)) type = tv.GetString();
+                    string crateRef = null, type = null;
+                    if (crate.TryGetProperty("ref", out var refValue)) crateRef = refValue.GetString();
+                    if (crate.TryGetProperty("type", out var typeValue)) type = typeValue.GetString();
                     // Crates missing either a ref or a type are dropped.
-                    if (!string.IsNullOrEmpty(r) && !string.IsNullOrEmpty(type)) crates.Add((r, type));
+                    if (!string.IsNullOrEmpty(crateRef) && !string.IsNullOrEmpty(type)) crates.Add((crateRef, type));
                 }
             }
 
@@ -153,11 +153,11 @@ public static class PalletIndex
             for (int i = 0; i < crates.Count; i++)
             {
                 // A crate whose ref names no object with a barcode is skipped.
-                if (!titles.TryGetValue(crates[i].Ref, out var rec)) continue;
-                int nl = rec.IndexOf('\n');
+                if (!titles.TryGetValue(crates[i].Ref, out var titleAndBarcode)) continue;
+                int nl = titleAndBarcode.IndexOf('\n');
                 if (nl < 0) continue;
-                var title = rec.Substring(0, nl);
-                var barcode = rec.Substring(nl + 1);
+                var title = titleAndBarcode.Substring(0, nl);
+                var barcode = titleAndBarcode.Substring(nl + 1);
                 if (string.IsNullOrEmpty(barcode)) continue;
 
                 // Only these two exact type strings are indexed; any other crate type is ignored.
@@ -205,12 +205,12 @@ public static class PalletIndex
     private static string FindIn(Dictionary<string, string> map, string match)
     {
         if (string.IsNullOrEmpty(match)) return null;
-        var tail = Plain(match);
+        var needle = Plain(match);
 
         // Exact title hit first, as given and then with tags stripped.
         if (map.TryGetValue(match, out var barcode)) return barcode;
         // Second lookup only adds something when the input carried tags.
-        if (!string.IsNullOrEmpty(tail) && map.TryGetValue(tail, out barcode)) return barcode;
+        if (!string.IsNullOrEmpty(needle) && map.TryGetValue(needle, out barcode)) return barcode;
 
         // Then containment, skipping accessories such as mags, cartridges and tracers.
         foreach (var kv in map)
@@ -219,7 +219,7 @@ public static class PalletIndex
             if (string.IsNullOrEmpty(title)) continue;
             // Tests both the stripped and the raw input, so a match with tags still finds a plain
             // title.
-            if (!title.Contains(tail, StringComparison.OrdinalIgnoreCase) &&
+            if (!title.Contains(needle, StringComparison.OrdinalIgnoreCase) &&
                 !title.Contains(match, StringComparison.OrdinalIgnoreCase)) continue;
             // The accessory filter applies only to containment hits; an exact title match is
             // returned even for an accessory.

@@ -148,10 +148,10 @@ namespace Examination
             if (go == null) return Faction.None;
             Faction assigned = OfNpc(go.name);
             if (assigned != Faction.None) return assigned;
-            int network = FusionSync.FactionOf(go);
+            int networkFaction = FusionSync.FactionOf(go);
             // Fusion values 1 and 2 are cast straight to the enum, relying on Rasonia being 1 and
             // Menlo 2 in declaration order; anything else maps to None.
-            return (network >= 1 && network <= 2) ? (Faction)network : Faction.None;
+            return (networkFaction >= 1 && networkFaction <= 2) ? (Faction)networkFaction : Faction.None;
         }
 
         public static string NpcClassOf(string npcName)
@@ -177,21 +177,21 @@ namespace Examination
             var def = Data.Classes.Find(c => c.Id == classId);
             if (def == null) { Main.Instance?.LoggerInstance.Warning("Examination: unknown class id " + classId + "."); return; }
             var npcTeam = OfNpc(npc.name);
-            // A class is treated as Rasonia-ruled only when its faction string is exactly
+            // A class is treated as a Rasonia class only when its faction string is exactly
             // "RASONIA"; every other class counts as the Menlo side.
-            bool doorRuled = def.Faction == "RASONIA";
+            bool rasoniaClass = def.Faction == "RASONIA";
             // Only the NPC's own registry entry is checked here, not the Fusion fallback, so an
             // NPC with no registry entry accepts any class.
-            if (npcTeam == Faction.Rasonia && !doorRuled)
+            if (npcTeam == Faction.Rasonia && !rasoniaClass)
             { Main.Instance?.LoggerInstance.Warning("Examination: " + def.Faction + " classes are locked - that NPC is RASONIA."); return; }
-            if (npcTeam == Faction.Menlo && doorRuled)
+            if (npcTeam == Faction.Menlo && rasoniaClass)
             { Main.Instance?.LoggerInstance.Warning("Examination: " + def.Faction + " classes are locked - that NPC is MENLO."); return; }
             NpcClasses[npc.name] = classId;
             Save();
             Main.Instance?.LoggerInstance.Msg("Examination: assigned class " + classId + " to " + npc.name + ".");
         }
 
-        public static void AssignGrabbed(Faction faction)
+        public static void AssignNearest(Faction faction)
         {
             var npc = NearestNpc();
             if (npc == null) { Main.Instance?.LoggerInstance.Warning("Examination: no NPC nearby to assign."); return; }
@@ -205,9 +205,9 @@ namespace Examination
             Main.Instance?.LoggerInstance.Msg("Examination: assigned " + name + " (nearest npc) -> " + Name(faction) + ".");
         }
 
-        public static void AssignGrabbedRasonia() => AssignGrabbed(Faction.Rasonia);
-        public static void AssignGrabbedMenlo() => AssignGrabbed(Faction.Menlo);
-        public static void ClearGrabbed() => AssignGrabbed(Faction.None);
+        public static void AssignNearestRasonia() => AssignNearest(Faction.Rasonia);
+        public static void AssignNearestMenlo() => AssignNearest(Faction.Menlo);
+        public static void ClearNearest() => AssignNearest(Faction.None);
 
         /// Offline NPCs: objects carrying an AIBrain, those in NPC_Tracker's
         /// spawned list, and rigs other than the local player's. The result
